@@ -1,0 +1,9 @@
+namespace Host;
+
+/// <summary>
+/// ToString returns SecondText, so list controls show the second value.
+/// </summary>
+internal sealed record NamePair(string FirstText, string SecondText)
+{
+    public override string ToString() => SecondText;
+}
