@@ -1,5 +1,8 @@
 using QualeVo.Core;
 using QualeVo.Core.Audio;
+using QualeVo.Core.Contracts;
+using QualeVo.Host.DependencyInjection;
+using QualeVo.Host.Services.Engine;
 using Grpc.AspNetCore.Server;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -83,9 +86,12 @@ public sealed class SttHost(SttConfig cfg)
         });
         builder.Services.AddGrpc();
         builder.Services.AddSingleton(server);
+        builder.Services.AddQualeVoHost().AddVoskSttProtocol();
+        builder.Services.AddSingleton<IEngine>(new DecoderEngine(pool));   // второй фасад - на том же пуле моделей
 
         var app = builder.Build();
         app.MapGrpcService<SttGrpcService>();
+        app.MapVoskGrpcService();
         app.MapGet("/health", () => Results.Json(new { status = "ok" }));
         app.MapGet("/v1/info", () => Results.Json(new
         {

@@ -34,6 +34,10 @@ internal static partial class TranscribeNative
     [LibraryImport(Dll)]
     internal static partial nint transcribe_status_string(int status);
 
+    /// <summary>Открыть модель (путь UTF-8) и создать сессию.</summary>
+    [LibraryImport(Dll, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial int transcribe_open(string path, int nThreads, int flags, out nint session);
+
     /// <summary>Итоговый текст; живёт до конца сессии, копировать до transcribe_session_free.</summary>
     [LibraryImport(Dll)]
     internal static partial nint transcribe_full_text(nint session);

@@ -2,7 +2,7 @@ namespace QualeVo.Core.PostProcess;
 
 public sealed class Numeral
 {
-    public Numeral(double value, int level, bool isMultiplier, bool isElevenToNineteen = false)
+    public Numeral(double value, int level, bool isMultiplier = false, bool isElevenToNineteen = false)
     {
         Value = value;
         Level = level;

@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
 using QualeVo.Core.Config;
 using QualeVo.Core.Contracts;
-using QualeVo.Core.Routing;
 using QualeVo.Core.Serialization;
 using QualeVo.Host.Services.Grpc;
 using QualeVo.Host.Services.Models;
@@ -41,6 +40,7 @@ public static class ServiceExtensions
     {
         // Session events serializer — protocol-specific state host implementation
         services.AddScoped<ISessionEventsSerializer, VoskSessionEventsSerializer>();
+        services.AddSingleton<ISessionManager, VoskSessionManager>();
 
         return services;
     }

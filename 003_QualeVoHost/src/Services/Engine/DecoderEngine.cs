@@ -1,0 +1,30 @@
+using QualeVo.Core;
+using QualeVo.Core.Audio;
+using QualeVo.Core.Contracts;
+using QualeVo.Core.Models;
+using QualeVo.Core.Serialization;
+
+namespace QualeVo.Host.Services.Engine;
+
+/// <summary>
+/// Движок фасада Vosk: декодирует окно тем же декодером (пулом моделей), что и <see cref="SttServer"/>.
+/// Слова результата получают границы своего окна.
+/// </summary>
+public sealed class DecoderEngine(IDecoder decoder) : IEngine
+{
+    public Task<ResultEventEnvelope> InferWindowAsync(PcmWindow window, CancellationToken ct) => Task.Run(() =>
+    {
+        var pcm = new float[window.Pcm16.Length / 2];
+        for (var i = 0; i < pcm.Length; i++) pcm[i] = BitConverter.ToInt16(window.Pcm16, i * 2) / 32768f;
+        var text = decoder.Transcribe(Resampler.Resample(pcm, window.SampleRate, 16000)).Text.Trim();
+        if (text.Length == 0) return new ResultEventEnvelope();
+        var end = window.StartSecond + (double)pcm.Length / window.SampleRate;
+        return new ResultEventEnvelope
+        {
+            EventType = ResultEventType.Partial,
+            MessageText = text,
+            WordResults = [.. text.Split(' ', StringSplitOptions.RemoveEmptyEntries)
+                .Select(w => new WordResult(w, window.StartSecond, end))],
+        };
+    }, ct);
+}
