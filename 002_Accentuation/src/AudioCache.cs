@@ -76,7 +76,7 @@ public sealed class AudioCache : global::System.IDisposable
         {
             // Holdings write no audio file. Their blob name is the same value a segment without
             // samples gets.
-            return this.Insert(global::Accentuation.Mode.Standard, timestamp ?? Now(), holding.GetTitle(), holding.GetCode(), holding.GetAmount(), holding.GetCount(), holding.GetTotal(), holding.GetTotal(), holding.GetLimit(), holding.GetRatio(), 0, 0, global::Localization.StringTable.GetString22(), holding.GetNote(), holding.GetIsEnabled());
+            return this.Insert(global::Accentuation.Mode.Standard, timestamp ?? Now(), holding.Title, holding.Code, holding.Amount, holding.Count, holding.Total, holding.Total, holding.Limit, holding.Ratio, 0, 0, global::Localization.StringTable.GetString22(), holding.Note, holding.IsEnabled);
         }
     }
 

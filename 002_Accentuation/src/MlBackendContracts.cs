@@ -22,7 +22,7 @@ public sealed class WordEntry : ILabeled
         this.index = index;
     }
 
-    public string Word => word;
+    public string Label => word;
 
     public int Index => index;
 }
@@ -57,7 +57,7 @@ public sealed class StressPredictor : IDataSource, IDisposable
     /// </summary>
     public int Count => sampleRate;
 
-    public IReadOnlyList<string> Symbols => symbols;
+    public IReadOnlyList<string> AvailableVoices => symbols;
 
     public long LoadMilliseconds => loadMilliseconds;
 
@@ -195,7 +195,7 @@ public sealed class StressPredictor : IDataSource, IDisposable
         {
             if (!threadsConfigured)
             {
-                torch.num_threads = count;
+                torch.set_num_threads(count);
                 threadsConfigured = true;
             }
         }
