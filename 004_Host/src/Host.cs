@@ -12,15 +12,20 @@ using Localization;
 
 namespace Host;
 
-internal sealed record TranscodeOptions(string Source, string Language, string Format, int SampleRate, bool Mono, bool Normalize, bool Dither, bool Trim);
+internal sealed record SpeechRequest(string Source, string Language, string Format, int SampleRate, bool Mono, bool Normalize, bool Dither, bool Trim) {
+	public string GetText() => Source;
+	public int GetSampleRate() => SampleRate;
+	public bool IsWav() => Mono;
+	public bool IsStreaming() => Normalize;
+}
 
 internal static class RequestParser {
 	/// <summary>
 	/// Query text comes from the first of two keys with a non-empty value, or null if neither has
 	/// one; the body path reads only the second key.
 	/// </summary>
-	public static TranscodeOptions ParseQuery(IQueryCollection s) { Dictionary<string, string> t = ToDictionary(s); return Build(FirstNonEmpty(t, StringTable.GetString107(), StringTable.GetString108()), t); }
-	public static async Task<TranscodeOptions> ParseRequestAsync(HttpRequest s) {
+	public static SpeechRequest ParseQuery(IQueryCollection s) { Dictionary<string, string> t = ToDictionary(s); return Build(FirstNonEmpty(t, StringTable.GetString107(), StringTable.GetString108()), t); }
+	public static async Task<SpeechRequest> ParseRequestAsync(HttpRequest s) {
 		Dictionary<string, string> t = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 		if (s.HasFormContentType) {
 			IFormCollection form = await s.ReadFormAsync();
@@ -81,7 +86,7 @@ internal static class RequestParser {
 		}
 		return null;
 	}
-	private static TranscodeOptions Build(string text, Dictionary<string, string> s) {
+	private static SpeechRequest Build(string text, Dictionary<string, string> s) {
 		string language = (s.GetValueOrDefault(StringTable.GetString109()) ?? StringTable.GetString10()).Trim();
 		string format = (s.GetValueOrDefault(StringTable.GetString110()) ?? StringTable.GetString10()).Trim();
 		string rate = (s.GetValueOrDefault(StringTable.GetString111()) ?? StringTable.GetString10()).Trim();
@@ -89,7 +94,7 @@ internal static class RequestParser {
 		int sampleRate = AllowedSampleRates.Contains(rate) ? int.Parse(rate) : 48000;
 		// Blank language or format becomes null. Dither needs an exact, case-sensitive, untrimmed
 		// match.
-		return new TranscodeOptions(text, language.Length > 0 ? language : null, format.Length > 0 ? format : null, sampleRate, ReadBool(s, StringTable.GetString112(), true), ReadBool(s, StringTable.GetString113(), false), s.GetValueOrDefault(StringTable.GetString75()) == StringTable.GetString114(), ReadTrim(s));
+		return new SpeechRequest(text, language.Length > 0 ? language : null, format.Length > 0 ? format : null, sampleRate, ReadBool(s, StringTable.GetString112(), true), ReadBool(s, StringTable.GetString113(), false), s.GetValueOrDefault(StringTable.GetString75()) == StringTable.GetString114(), ReadTrim(s));
 	}
 	private static bool ReadTrim(Dictionary<string, string> s) {
 		return (s.GetValueOrDefault(StringTable.GetString115()) ?? StringTable.GetString10()).Trim().Equals(StringTable.GetString116(), StringComparison.OrdinalIgnoreCase);

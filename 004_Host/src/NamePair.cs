@@ -6,4 +6,6 @@ namespace Host;
 internal sealed record NamePair(string FirstText, string SecondText)
 {
     public override string ToString() => SecondText;
+    public string GetFirstText() => FirstText;
+    public string GetSecondText() => SecondText;
 }

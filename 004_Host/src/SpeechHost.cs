@@ -180,11 +180,11 @@ namespace Host
 			}
 			if (request.Query.ContainsKey(StringTable.GetString683()))
 			{
-				IReadOnlyList<string> voices = speechService.GetVoices();
+				IReadOnlyList<string> voices = speechService.GetVoiceNames();
 				Logger.LogInfo($"{StringTable.GetString684()}{voices.Count}{StringTable.GetString685()}{config.Language}{StringTable.GetString29()}");
 				return new NoCacheJsonResult(voices);
 			}
-			SpeechRequest speechRequest = RequestParser.FromQuery(request.Query);
+			SpeechRequest speechRequest = RequestParser.ParseQuery(request.Query);
 			if (speechRequest.GetText() == null)
 			{
 				return Results.Redirect(StringTable.GetString316(), true, false);
@@ -198,7 +198,7 @@ namespace Host
 
 		private async Task<IResult> HandleSynthesizeRequest(HttpRequest request)
 		{
-			SpeechRequest speechRequest = await RequestParser.FromBodyAsync(request);
+			SpeechRequest speechRequest = await RequestParser.ParseRequestAsync(request);
 			// A POST without text goes to SynthesizeToFileAsync, which turns it into the same
 			// redirect a GET without text gets.
 			if (speechRequest.GetText() != null && speechRequest.IsStreaming())

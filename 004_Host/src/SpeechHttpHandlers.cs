@@ -21,6 +21,14 @@ namespace Host
 
             return StringTable.GetString97();
         }
+
+        /// <summary>
+        /// The body FormatMessage names: a WAV file, or the raw 16-bit PCM.
+        /// </summary>
+        public static byte[] EncodeAudio(byte[] pcm16, int sampleRate, bool isWav)
+        {
+            return isWav ? [.. Accentuation.WavWriter.WriteWavHeader(sampleRate, pcm16.Length), .. pcm16] : pcm16;
+        }
     }
 
     /// <summary>
@@ -58,7 +66,7 @@ namespace Host
                     streamContext.WriteBody,
                     streamContext.WriteEncodedBody);
             }
-            catch (InvalidSpeechRequestException)
+            catch (InvalidRequestException)
             {
                 await WriteTextAsync(streamContext.Response, 400, StringTable.GetString596());
             }
@@ -66,7 +74,7 @@ namespace Host
             {
                 await WriteTextAsync(streamContext.Response, 400, StringTable.GetString597());
             }
-            catch (EngineNotReadyException)
+            catch (EngineUnavailableException)
             {
                 await WriteTextAsync(streamContext.Response, 503, StringTable.GetString127());
             }

@@ -184,7 +184,7 @@ internal sealed partial class SpeechService
         }
     }
 
-    public async Task<SpeechResult> SynthesizeAsync(SpeechRequest job)
+    public async Task<SynthesisResult> SynthesizeAsync(SpeechRequest job)
     {
         if (TrialLicense.IsExpired())
         {

@@ -6,4 +6,5 @@ namespace Host;
 internal sealed record TitlePair(string FirstLabel, string SecondLabel)
 {
     public override string ToString() => SecondLabel;
+    public string GetFirstLabel() => FirstLabel;
 }

@@ -176,7 +176,7 @@ internal static class Transcriber
             await Task.Delay(TimeSpan.FromSeconds(index * staggerSeconds));
         }
 
-        using GrpcChannel channel = SpeechRecognizer.A(endpoint);
+        using GrpcChannel channel = SpeechRecognizer.CreateChannel(endpoint);
         SttService.SttServiceClient client = new(channel);
         using AsyncDuplexStreamingCall<StreamingRecognitionRequest, StreamingRecognitionResponse> call = client.StreamingRecognize();
         StringBuilder transcript = new();

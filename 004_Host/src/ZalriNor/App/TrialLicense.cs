@@ -1,0 +1,51 @@
+using System;
+using System.Globalization;
+using System.IO;
+
+namespace ZalriNor.App
+{
+    /// <summary>
+    /// Пробный период: 30 дней от первого запуска, дата которого записывается в каталог настроек.
+    /// Часы, переведённые назад от этой даты, период не продлевают: он считается истёкшим.
+    /// </summary>
+    internal static class TrialLicense
+    {
+        public const int TrialDays = 30;
+
+        private static readonly Lazy<DateTime> FirstStart = new(ReadOrRecordFirstStart);
+
+        private static string FilePath => Path.Combine(AppConfig.ConfigDir, "trial");
+
+        private static DateTime ReadOrRecordFirstStart()
+        {
+            if (File.Exists(FilePath)
+                && DateTime.TryParse(File.ReadAllText(FilePath).Trim(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var recorded))
+                return recorded;
+            // A missing or unreadable record starts the trial now and is written back.
+            var now = DateTime.UtcNow;
+            Directory.CreateDirectory(AppConfig.ConfigDir);
+            File.WriteAllText(FilePath, now.ToString("O", CultureInfo.InvariantCulture));
+            return now;
+        }
+
+        /// <summary>Whole days left, rounded up; 0 once expired.</summary>
+        public static int GetDaysLeft()
+        {
+            var start = FirstStart.Value;
+            var now = DateTime.UtcNow;
+            if (now < start) return 0;
+            var left = start.AddDays(TrialDays) - now;
+            return left <= TimeSpan.Zero ? 0 : (int)Math.Ceiling(left.TotalDays);
+        }
+
+        public static bool IsExpired() => GetDaysLeft() == 0;
+
+        public static bool IsFinalWeek() => GetDaysLeft() <= 7;
+
+        public static bool IsExpiringSoon() => GetDaysLeft() <= 3;
+
+        public static string Notice => IsExpired()
+            ? "Пробный период истёк: синтез речи и серверы недоступны"
+            : $"Пробный период: осталось дней {GetDaysLeft()} из {TrialDays}";
+    }
+}

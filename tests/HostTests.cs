@@ -1,0 +1,166 @@
+using System.Net;
+using System.Runtime.InteropServices;
+using System.Text;
+using Host;
+using Localization;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Primitives;
+using ZalriNor.App;
+
+namespace Tests;
+
+/// <summary>Сервер синтеза, как его запускает TrayHost; в каталоге ассетов есть только список дикторов.</summary>
+public sealed class SpeechHostFixture : IAsyncLifetime
+{
+    internal AppConfig Config { get; } = new() { Port = ServerFixture.FreePort(), TtsStreams = 1 };
+    internal SpeechHost Host { get; private set; } = null!;
+    public HttpClient Http { get; } = new(new HttpClientHandler { AllowAutoRedirect = false });
+    public string Url(string query) => $"http://127.0.0.1:{Config.Port}/{StringTable.GetString316()}{query}";
+
+    public async Task InitializeAsync()
+    {
+        var models = Path.Combine(AppContext.BaseDirectory, StringTable.GetString189(), StringTable.GetString136());
+        Directory.CreateDirectory(models);
+        File.WriteAllText(Path.Combine(models, StringTable.GetString619()), $$"""
+            { "{{StringTable.GetString620()}}": [ { "{{StringTable.GetString621()}}": "ru_baya", "{{StringTable.GetString622()}}": 0 },
+                                                  { "{{StringTable.GetString621()}}": "ru_aidar", "{{StringTable.GetString622()}}": 1 } ] }
+            """);
+        Config.Voice = "ru_baya";
+        Host = new SpeechHost(Config);
+        await Host.StartServerAsync(Config.Port, Config);
+    }
+
+    public async Task DisposeAsync()
+    {
+        await Host.StopServerAsync();
+        Assert.False(Host.IsRunning());
+    }
+}
+
+public sealed class SpeechHostTests(SpeechHostFixture server) : IClassFixture<SpeechHostFixture>
+{
+    [Fact]
+    public async Task Synthesis_without_the_voice_model_answers_engine_unavailable()
+    {
+        Assert.True(server.Host.IsRunning());
+        var response = await server.Http.GetAsync(server.Url($"?{StringTable.GetString107()}=привет"));
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, response.StatusCode);
+        Assert.Equal(StringTable.GetString127(), await response.Content.ReadAsStringAsync());
+
+        var streamed = await server.Http.GetAsync(server.Url($"?{StringTable.GetString107()}=привет&{StringTable.GetString113()}=1"));
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, streamed.StatusCode);
+        Assert.Equal(StringTable.GetString127(), await streamed.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task Health_voices_and_redirect_without_text()
+    {
+        var health = await server.Http.GetStringAsync($"http://127.0.0.1:{server.Config.Port}/{StringTable.GetString600()}");
+        Assert.Equal($$"""{"status":"{{StringTable.GetString587()}}","name":"{{StringTable.GetString5()}}","version":"{{StringTable.GetString19()}}"}""", health);
+
+        var voices = await server.Http.GetAsync(server.Url($"?{StringTable.GetString683()}"));
+        Assert.Equal("""["Aidar","Baya"]""", await voices.Content.ReadAsStringAsync());
+        Assert.Equal(StringTable.GetString610(), voices.Headers.CacheControl!.ToString());
+
+        Assert.Equal(HttpStatusCode.MovedPermanently, (await server.Http.GetAsync(server.Url(""))).StatusCode);
+        Assert.Equal(HttpStatusCode.MovedPermanently, (await server.Http.PostAsync(server.Url(""), new StringContent("{}"))).StatusCode);
+    }
+
+    [Fact]
+    public async Task Speech_service_resolves_voices_and_refuses_empty_text_and_unknown_speed()
+    {
+        var service = server.Host.GetSpeechService();
+        Assert.Equal(["Aidar", "Baya"], service.GetVoiceNames());
+        await Assert.ThrowsAsync<InvalidRequestException>(() => service.SynthesizeAsync(new SpeechRequest(" ", null, null, 8000, true, false, false, false)));
+        await Assert.ThrowsAsync<EngineUnavailableException>(() => service.SynthesizeAsync(new SpeechRequest("текст", "2", null, 8000, true, false, false, false)));
+        Assert.Equal(0, service.ActiveCount());
+        Assert.Equal(1, service.MaxConcurrent());
+    }
+}
+
+public sealed class HostRulesTests
+{
+    [Fact]
+    public async Task Request_parser_reads_query_json_and_form_bodies()
+    {
+        var query = RequestParser.ParseQuery(new QueryCollection(new Dictionary<string, StringValues>
+        {
+            [StringTable.GetString107()] = "", [StringTable.GetString108()] = new(["один", "два"]),
+            [StringTable.GetString111()] = "22050", [StringTable.GetString113()] = "maybe",
+            [StringTable.GetString115()] = StringTable.GetString116().ToUpperInvariant(),
+        }));
+        Assert.Equal(("два", 48000, true, true, false, true), (query.GetText(), query.GetSampleRate(), query.IsWav(), query.IsStreaming(), query.Dither, query.Trim));
+
+        var context = new DefaultHttpContext();
+        context.Request.Body = new MemoryStream(Encoding.UTF8.GetBytes($$"""{ "{{StringTable.GetString108()}}": "текст", "{{StringTable.GetString109()}}": 3 }"""));
+        var json = await RequestParser.ParseRequestAsync(context.Request);
+        Assert.Equal(("текст", "3"), (json.GetText(), json.Language));
+        Assert.Null(RequestParser.ParseQuery(new QueryCollection()).GetText());
+
+        context.Request.Body = new MemoryStream(Encoding.UTF8.GetBytes($"{StringTable.GetString108()}=a+b%2B&{StringTable.GetString75()}={StringTable.GetString114()}"));
+        var form = await RequestParser.ParseRequestAsync(context.Request);
+        Assert.Equal(("a b+", true), (form.GetText(), form.Dither));
+    }
+
+    [Fact]
+    public void Audio_body_is_wav_or_raw_pcm()
+    {
+        byte[] pcm = [1, 2, 3, 4];
+        Assert.Equal(pcm, MessageFormatter.EncodeAudio(pcm, 8000, false));
+        var wav = MessageFormatter.EncodeAudio(pcm, 8000, true);
+        Assert.Equal(48, wav.Length);
+        Assert.Equal(4, BitConverter.ToInt32(wav, 40));
+        Assert.Equal(pcm, wav[44..]);
+    }
+
+    [Fact]
+    public void Trial_counts_from_the_recorded_first_start()
+    {
+        Assert.False(TrialLicense.IsExpired());
+        Assert.InRange(TrialLicense.GetDaysLeft(), 1, TrialLicense.TrialDays);
+        Assert.True(File.Exists(Path.Combine(AppConfig.ConfigDir, "trial")));
+    }
+}
+
+public sealed class RecognitionClientTests(ServerFixture server) : IClassFixture<ServerFixture>
+{
+    [DllImport("libc", EntryPoint = "setenv")]
+    private static extern int SetNativeEnv(string name, string value, int overwrite);
+
+    [Fact]
+    public async Task Recognizer_streams_the_microphone_to_the_server_and_reports_partials()
+    {
+        // The winmm stand-in reads the "microphone" from this file (native environment).
+        SetNativeEnv("WAVEIN_FILE", CoreTests.SpeechWav, 1);
+        var partials = new List<string>();
+        var text = await SpeechRecognizer.RecognizeAsync(server.Host.Url, 4, t => { lock (partials) partials.Add(t); });
+        Assert.StartsWith("речь ", text);
+        Assert.NotEmpty(partials);
+    }
+
+    [Fact]
+    public async Task Load_generator_streams_parallel_sessions_and_writes_a_report()
+    {
+        // The audio comes from an HTTP source, as the load generator fetches it from the speech server.
+        var pcm = CoreTests.SpeechPcm16();
+        var port = ServerFixture.FreePort();
+        var builder = WebApplication.CreateBuilder();
+        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
+        await using var source = builder.Build();
+        source.MapFallback(() => Results.Bytes(pcm));
+        await source.StartAsync();
+
+        var report = Path.Combine(Directory.CreateTempSubdirectory().FullName, "report.txt");
+        var code = await Transcriber.RunAsync([
+            StringTable.GetString48(), report, StringTable.GetString45(), server.Host.Url,
+            StringTable.GetString46(), "2", StringTable.GetString47(), "3", StringTable.GetString53(), "16000",
+            StringTable.GetString54(), $"http://127.0.0.1:{port}/tts"]);
+
+        var lines = File.ReadAllText(report).Split(StringTable.GetString348());
+        Assert.True(code == 0, string.Join('\n', lines));
+        Assert.True(2 == lines.Count(l => l.StartsWith(StringTable.GetString433()) && l.Contains("речь ")), string.Join('\n', lines));
+        Assert.Contains(StringTable.GetString415() + "2", lines);
+    }
+}
