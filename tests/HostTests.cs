@@ -164,3 +164,42 @@ public sealed class RecognitionClientTests(ServerFixture server) : IClassFixture
         Assert.Contains(StringTable.GetString415() + "2", lines);
     }
 }
+
+public sealed class BenchmarkTests(SpeechHostFixture speech) : IClassFixture<SpeechHostFixture>
+{
+    [Fact]
+    public async Task Auto_tune_applies_limits_measures_both_servers_and_proposes_counts()
+    {
+        int ttsApplied = 0;
+        var sttInstances = new List<int>();
+        var statuses = new List<string>();
+        QualeVo.Host.SttHost? stt = null;
+        try
+        {
+            var result = await StreamBenchmark.RunAsync(speech.Config.Port,
+                () => { ttsApplied++; return Task.FromResult<int?>(speech.Config.Port); },
+                async instances =>
+                {
+                    // As the settings window does: recognition restarted with these copies and no stream limit.
+                    sttInstances.Add(instances);
+                    stt = new QualeVo.Host.SttHost(new QualeVo.Core.SttConfig { Port = ServerFixture.FreePort(), ModelPath = "models/stand-in-model.gguf",
+                        ModelSha256 = "", ModelInstances = instances, MaxStreams = 0 });
+                    await stt.StartAsync();
+                    return stt.Url;
+                },
+                s => { lock (statuses) statuses.Add(s); }, default);
+
+            Assert.Equal(1, ttsApplied);
+            Assert.Equal([Math.Min(Environment.ProcessorCount, 32)], sttInstances);
+            Assert.Equal(0, result.GetTtsStreams());   // synthesis answers 503 here: no limit is proposed
+            Assert.InRange(result.GetSttStreams(), 1, 64);
+            Assert.InRange(result.GetModelInstances(), 1, 32);
+            Assert.Equal(result.GetSummary(), statuses[^1]);
+            Assert.Contains("503", result.GetDetails());
+        }
+        finally
+        {
+            if (stt != null) await stt.StopAsync();
+        }
+    }
+}

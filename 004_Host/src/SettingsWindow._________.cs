@@ -468,7 +468,7 @@ namespace Host
             if (sttConfig is not { } stt) return null;
             stt.MaxStreams = maxStreams;
             stt.ModelInstances = instances;
-            stt.Save(ConfigPaths.GetSttConfigPath());
+            stt.Save(ConfigStore.ConfigFilePath);
             await host.RestartSttAsync();
             return host.CurrentStt is { IsRunning: true } sttHost ? sttHost.Url : null;
         }
@@ -494,7 +494,7 @@ namespace Host
             stt.ModelInstances = instances;
             try
             {
-                stt.Save(ConfigPaths.GetSttConfigPath());
+                stt.Save(ConfigStore.ConfigFilePath);
                 Logger.LogInfo(Localization.StringTable.GetString374() + stt.Port + Localization.StringTable.GetString375() + stt.MaxStreams + Localization.StringTable.GetString376() + stt.ModelInstances + Localization.StringTable.GetString29());
             }
             catch (System.Exception ex)

@@ -46,7 +46,7 @@ internal sealed partial class SpeechService
         => ResolveDirectory(FindAssetRoot(), StringTable.GetString136(), StringTable.GetString136());
 
     /// <summary>Установленные голоса: имена дикторов модели; нет модели - пусто.</summary>
-    private IReadOnlyList<string> Register()
+    internal IReadOnlyList<string> Register()
     {
         try
         {

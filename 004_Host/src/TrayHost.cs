@@ -350,7 +350,7 @@ internal sealed class TrayHost : IDisposable
             return;
         }
         LastError = null;
-        SttConfig sttCfg = SttConfigSource.Load();
+        SttConfig sttCfg = ConfigStore.LoadConfig();
         // The enabled flag is refreshed from the loaded config even when the start is forced, so
         // IsSttEnabled reflects the saved setting.
         SetSttEnabled(sttCfg.SttEnabled);
