@@ -39,6 +39,7 @@ public sealed class SpeechHostFixture : IAsyncLifetime
     }
 }
 
+[Collection("stt")]
 public sealed class SpeechHostTests(SpeechHostFixture server) : IClassFixture<SpeechHostFixture>
 {
     [Fact]
@@ -124,6 +125,7 @@ public sealed class HostRulesTests
     }
 }
 
+[Collection("stt")]
 public sealed class RecognitionClientTests(ServerFixture server) : IClassFixture<ServerFixture>
 {
     [DllImport("libc", EntryPoint = "setenv")]
@@ -165,6 +167,7 @@ public sealed class RecognitionClientTests(ServerFixture server) : IClassFixture
     }
 }
 
+[Collection("stt")]
 public sealed class BenchmarkTests(SpeechHostFixture speech) : IClassFixture<SpeechHostFixture>
 {
     [Fact]

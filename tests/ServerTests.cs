@@ -44,6 +44,7 @@ public sealed class ServerFixture : IAsyncLifetime
     });
 }
 
+[Collection("stt")]
 public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixture>
 {
     internal static async Task<List<SpeechRecognitionChunk>> StreamAsync(
@@ -109,6 +110,7 @@ public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixt
     }
 }
 
+[Collection("stt")]
 public sealed class ServerRulesTests
 {
     private sealed class WordsDecoder : IDecoder

@@ -12,6 +12,7 @@ using Vosk.Stt.V1;
 
 namespace Tests;
 
+[Collection("stt")]
 public sealed class VoskTests(ServerFixture server) : IClassFixture<ServerFixture>
 {
     [Fact]
