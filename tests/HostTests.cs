@@ -43,16 +43,59 @@ public sealed class SpeechHostFixture : IAsyncLifetime
 public sealed class SpeechHostTests(SpeechHostFixture server) : IClassFixture<SpeechHostFixture>
 {
     [Fact]
-    public async Task Synthesis_without_the_voice_model_answers_engine_unavailable()
+    public async Task Synthesis_without_the_voice_model_answers_engine_unavailable_and_bad_speed_bad_request()
     {
         Assert.True(server.Host.IsRunning());
-        var response = await server.Http.GetAsync(server.Url($"?{StringTable.GetString107()}=привет"));
+        var text = $"?{StringTable.GetString107()}=привет&{StringTable.GetString110()}=";
+        var response = await server.Http.GetAsync(server.Url(text + StringTable.GetString192()));
         Assert.Equal(HttpStatusCode.ServiceUnavailable, response.StatusCode);
         Assert.Equal(StringTable.GetString127(), await response.Content.ReadAsStringAsync());
 
-        var streamed = await server.Http.GetAsync(server.Url($"?{StringTable.GetString107()}=привет&{StringTable.GetString113()}=1"));
-        Assert.Equal(HttpStatusCode.ServiceUnavailable, streamed.StatusCode);
-        Assert.Equal(StringTable.GetString127(), await streamed.Content.ReadAsStringAsync());
+        var badSpeed = await server.Http.GetAsync(server.Url(text + "warp"));
+        Assert.Equal(HttpStatusCode.BadRequest, badSpeed.StatusCode);
+        Assert.Equal(StringTable.GetString597(), await badSpeed.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task Expired_trial_refuses_synthesis()
+    {
+        var record = Path.Combine(AppConfig.ConfigDir, "trial");
+        Assert.False(TrialLicense.IsExpired());
+        var saved = File.ReadAllText(record);
+        try
+        {
+            File.WriteAllText(record, DateTime.UtcNow.AddDays(-TrialLicense.TrialDays - 1).ToString("O"));
+            Assert.True(TrialLicense.IsExpired());
+            var response = await server.Http.GetAsync(server.Url($"?{StringTable.GetString107()}=привет"));
+            Assert.Equal(HttpStatusCode.ServiceUnavailable, response.StatusCode);
+            Assert.Equal(StringTable.GetString27(), await response.Content.ReadAsStringAsync());
+        }
+        finally
+        {
+            File.WriteAllText(record, saved);
+        }
+        Assert.InRange(TrialLicense.GetDaysLeft(), 1, TrialLicense.TrialDays);
+    }
+
+    [Fact]
+    public async Task Queue_past_slots_and_allowance_is_refused()
+    {
+        // One slot and two waiting places (TtsStreams = 1): the fourth job in flight is refused.
+        var service = server.Host.GetSpeechService();
+        var gate = typeof(SpeechService).GetField("_executionLock", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(service)!;
+        using var held = new ManualResetEventSlim();
+        using var release = new ManualResetEventSlim();
+        var holder = new Thread(() => { lock (gate) { held.Set(); release.Wait(); } });
+        holder.Start();
+        held.Wait();
+        var job = new SpeechRequest("текст", null, null, 8000, true, false, false, false);
+        var jobs = Enumerable.Range(0, 4).Select(_ => Task.Run(() => service.SynthesizeAsync(job))).ToList();
+        var refused = await Task.WhenAny(jobs);
+        await Assert.ThrowsAsync<QueueFullException>(() => refused);
+        release.Set();
+        holder.Join();
+        foreach (var other in jobs.Where(j => j != refused))
+            await Assert.ThrowsAsync<EngineUnavailableException>(() => other);
     }
 
     [Fact]
@@ -101,8 +144,14 @@ public sealed class HostRulesTests
         Assert.Null(RequestParser.ParseQuery(new QueryCollection()).GetText());
 
         context.Request.Body = new MemoryStream(Encoding.UTF8.GetBytes($"{StringTable.GetString108()}=a+b%2B&{StringTable.GetString75()}={StringTable.GetString114()}"));
-        var form = await RequestParser.ParseRequestAsync(context.Request);
-        Assert.Equal(("a b+", true), (form.GetText(), form.Dither));
+        var pairs = await RequestParser.ParseRequestAsync(context.Request);
+        Assert.Equal(("a b+", true), (pairs.GetText(), pairs.Dither));
+
+        var form = new DefaultHttpContext();
+        form.Request.ContentType = "application/x-www-form-urlencoded";
+        form.Request.Body = new MemoryStream(Encoding.UTF8.GetBytes($"{StringTable.GetString108()}=x&{StringTable.GetString108()}=y&{StringTable.GetString111()}=abc"));
+        var posted = await RequestParser.ParseRequestAsync(form.Request);
+        Assert.Equal(("y", 48000), (posted.GetText(), posted.GetSampleRate()));
     }
 
     [Fact]
@@ -117,11 +166,36 @@ public sealed class HostRulesTests
     }
 
     [Fact]
-    public void Trial_counts_from_the_recorded_first_start()
+    public void Localizer_splits_prefixes_labels_and_orders_languages()
     {
-        Assert.False(TrialLicense.IsExpired());
-        Assert.InRange(TrialLicense.GetDaysLeft(), 1, TrialLicense.TrialDays);
-        Assert.True(File.Exists(Path.Combine(AppConfig.ConfigDir, "trial")));
+        Assert.Equal("en", Localizer.GetLanguagePrefix("en_v2"));
+        Assert.Equal(StringTable.GetString10(), Localizer.GetLanguagePrefix("_x"));
+        Assert.True(Localizer.IsKnownVariant(StringTable.GetString12() + "_" + StringTable.GetString260()));
+        Assert.False(Localizer.IsKnownVariant("xx_" + StringTable.GetString260()));
+        Assert.Equal(StringTable.GetString270(), Localizer.FormatLabel(StringTable.GetString12() + "_" + StringTable.GetString269()));
+        Assert.Equal("Voice" + StringTable.GetString73() + "12", Localizer.FormatLabel("en_voice12"));
+        Assert.Equal(StringTable.GetString241(), Localizer.Translate(StringTable.GetString221()));
+        Assert.Equal("zz", Localizer.Translate("zz"));
+        Assert.Equal([StringTable.GetString12(), StringTable.GetString221(), "aa", "zz"],
+            Localizer.SortedKeys(["zz_a", StringTable.GetString221() + "_b", StringTable.GetString12() + "_c", "aa_d", "zz_e"]));
+    }
+
+    [Fact]
+    public void LruCache_evicts_the_least_recently_used_and_keeps_first_data()
+    {
+        var cache = new LruCache(2);
+        cache.Add("a", [1]);
+        cache.Add("b", [2, 2]);
+        Assert.Equal([1], cache.Get("a"));
+        cache.Add("c", [3, 3, 3]);
+        Assert.Null(cache.Get("b"));
+        cache.Add("a", [9]);
+        Assert.Equal([1], cache.Get("a"));
+        Assert.Equal((2, 4L), (cache.GetCount(), cache.GetTotalBytes()));
+
+        var none = new LruCache(0);
+        none.Add("a", [1]);
+        Assert.Equal(0, none.GetCount());
     }
 }
 
@@ -164,12 +238,26 @@ public sealed class RecognitionClientTests(ServerFixture server) : IClassFixture
         Assert.True(code == 0, string.Join('\n', lines));
         Assert.True(2 == lines.Count(l => l.StartsWith(StringTable.GetString433()) && l.Contains("речь ")), string.Join('\n', lines));
         Assert.Contains(StringTable.GetString415() + "2", lines);
+        Assert.Equal(2, await Transcriber.RunAsync([]));
     }
 }
 
 [Collection("stt")]
 public sealed class BenchmarkTests(SpeechHostFixture speech) : IClassFixture<SpeechHostFixture>
 {
+    [Fact]
+    public async Task Load_generator_speech_mode_records_each_answer()
+    {
+        var report = Path.Combine(Directory.CreateTempSubdirectory().FullName, "report.txt");
+        var code = await Transcriber.RunAsync([StringTable.GetString44(), StringTable.GetString353(), StringTable.GetString48(), report,
+            StringTable.GetString45(), $"http://127.0.0.1:{speech.Config.Port}/tts", StringTable.GetString47(), "0.5"]);
+        var lines = File.ReadAllText(report).Split(StringTable.GetString348());
+        Assert.Equal(0, code);
+        var answers = lines.Where(l => l.StartsWith(StringTable.GetString440() + "0")).ToList();
+        Assert.NotEmpty(answers);
+        Assert.All(answers, l => Assert.Matches(StringTable.GetString428() + "[45]0[0-9]" + StringTable.GetString428(), l));
+    }
+
     [Fact]
     public async Task Auto_tune_applies_limits_measures_both_servers_and_proposes_counts()
     {
@@ -194,11 +282,11 @@ public sealed class BenchmarkTests(SpeechHostFixture speech) : IClassFixture<Spe
 
             Assert.Equal(1, ttsApplied);
             Assert.Equal([Math.Min(Environment.ProcessorCount, 32)], sttInstances);
-            Assert.Equal(0, result.GetTtsStreams());   // synthesis answers 503 here: no limit is proposed
+            Assert.Equal(0, result.GetTtsStreams());   // synthesis is refused here: no limit is proposed
             Assert.InRange(result.GetSttStreams(), 1, 64);
             Assert.InRange(result.GetModelInstances(), 1, 32);
             Assert.Equal(result.GetSummary(), statuses[^1]);
-            Assert.Contains("503", result.GetDetails());
+            Assert.Contains("синтез при 1: ответ ", result.GetDetails());
         }
         finally
         {

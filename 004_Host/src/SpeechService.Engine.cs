@@ -102,15 +102,16 @@ internal sealed partial class SpeechService
             .Select(pair => KeyValuePair.Create(pair[0], pair[1]));
     }
 
-    /// <summary>Проверки до начала ответа: текст есть, движок загружен.</summary>
-    private IDataSource RequireEngine(SpeechRequest job)
+    /// <summary>Проверки до начала ответа: текст и скорость запроса, затем загруженный движок.</summary>
+    private (IDataSource Engine, float Speed) Admit(SpeechRequest job)
     {
         if (string.IsNullOrWhiteSpace(job.GetText()))
         {
             throw new InvalidRequestException();
         }
+        var speed = ParseSpeed(job.Format) ?? 1f;
         Initialize();
-        return _engine ?? throw new EngineUnavailableException(ModelDirectory());
+        return (_engine ?? throw new EngineUnavailableException(ModelDirectory()), speed);
     }
 
     /// <summary>
@@ -119,9 +120,8 @@ internal sealed partial class SpeechService
     /// </summary>
     private SynthesisResult RunVocalize(SpeechRequest job)
     {
-        var engine = RequireEngine(job);
+        var (engine, speed) = Admit(job);
         var voice = ResolveVoice(job.Language);
-        var speed = ParseSpeed(job.Format) ?? 1f;
         var rate = job.GetSampleRate();
         var text = LeadingLanguageTagRegex.Replace(job.GetText().Trim(), string.Empty);
         var key = $"{voice}|{speed}|{rate}|{job.Trim}|{text}";
@@ -180,7 +180,7 @@ internal sealed partial class SpeechService
     /// </summary>
     private async Task StreamInternal(SpeechRequest job, Func<Task> begin, Func<byte[], Task> data, Func<byte[], Task> progress)
     {
-        RequireEngine(job);
+        Admit(job);
         var sentences = SentenceBoundary.Split(job.GetText().Trim()).Where(s => s.Length > 0).ToArray();
         if (sentences.Length <= 1)
         {

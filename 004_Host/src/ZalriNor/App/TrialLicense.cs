@@ -12,8 +12,6 @@ namespace ZalriNor.App
     {
         public const int TrialDays = 30;
 
-        private static readonly Lazy<DateTime> FirstStart = new(ReadOrRecordFirstStart);
-
         private static string FilePath => Path.Combine(AppConfig.ConfigDir, "trial");
 
         private static DateTime ReadOrRecordFirstStart()
@@ -31,7 +29,7 @@ namespace ZalriNor.App
         /// <summary>Whole days left, rounded up; 0 once expired.</summary>
         public static int GetDaysLeft()
         {
-            var start = FirstStart.Value;
+            var start = ReadOrRecordFirstStart();
             var now = DateTime.UtcNow;
             if (now < start) return 0;
             var left = start.AddDays(TrialDays) - now;
