@@ -71,15 +71,15 @@ internal sealed partial class SpeechService
                 return;
             }
             var root = FindAssetRoot();
-            _normalizer ??= new RussianTextNormalizer(new PhraseDictionary(ReadPairs(Resolve(root, "phrases.tsv", "phrases.tsv"))));
-            var yoPath = Resolve(root, "yo.tsv", "yo.tsv");
-            if (_yoDictionary == null && File.Exists(yoPath))
-            {
-                _yoDictionary = YoDictionary.Load(yoPath);
-            }
             var directory = ModelDirectory();
             try
             {
+                _normalizer ??= new RussianTextNormalizer(new PhraseDictionary(ReadPairs(Resolve(root, "phrases.tsv", "phrases.tsv"))));
+                var yoPath = Resolve(root, "yo.tsv", "yo.tsv");
+                if (_yoDictionary == null && File.Exists(yoPath))
+                {
+                    _yoDictionary = YoDictionary.Load(yoPath);
+                }
                 _engine = new StressPredictor(directory, ModelSampleRate, _config.Voice);
                 _modelConfig = new VoiceProfile { Id = _config.Voice, DisplayName = Localizer.FormatLabel(_config.Voice), Locale = _config.Language, Speed = 1f, ModelDirectory = directory };
                 _modelLock = new SemaphoreSlim(1, 1);

@@ -20,6 +20,8 @@ internal sealed class MainApplication : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        // Windows look their state brushes up in the application resources, from their constructors on.
+        ThemeManager.Apply(ZalriNor.App.AppConfig.Load().Theme);
         trayHost = new TrayHost();
         trayHost.AddStoppedHandler(() => Dispatcher.BeginInvoke(() => Shutdown()));
     }

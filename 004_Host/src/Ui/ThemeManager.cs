@@ -34,31 +34,33 @@ internal static class ThemeManager
         Apply(window);
     }
 
+    /// <summary>Тема процесса: кисти состояний в ресурсах приложения (их ищут окна), цвета всех присоединённых окон.</summary>
     public static void Apply(string id)
     {
         current = id;
+        var dark = id == "dark";
+        // Brushes for states: warning, idle, running, error, plain text.
+        SetBrush(StringTable.GetString313(), Color.FromRgb(230, 160, 30));
+        SetBrush(StringTable.GetString320(), Color.FromRgb(140, 140, 140));
+        SetBrush(StringTable.GetString323(), Color.FromRgb(46, 160, 67));
+        SetBrush(StringTable.GetString330(), Color.FromRgb(210, 60, 50));
+        SetBrush(StringTable.GetString654(), dark ? Colors.WhiteSmoke : Colors.Black);
         foreach (var window in Windows.ToArray()) Apply(window);
     }
 
     public static void Apply(Window window)
     {
-        current ??= AppConfig.Load().Theme;
-        var dark = current == "dark";
-        // Brushes for states: warning, idle, running, error, plain text.
-        SetBrush(window, StringTable.GetString313(), Color.FromRgb(230, 160, 30));
-        SetBrush(window, StringTable.GetString320(), Color.FromRgb(140, 140, 140));
-        SetBrush(window, StringTable.GetString323(), Color.FromRgb(46, 160, 67));
-        SetBrush(window, StringTable.GetString330(), Color.FromRgb(210, 60, 50));
-        SetBrush(window, StringTable.GetString654(), dark ? Colors.WhiteSmoke : Colors.Black);
-        if (current.Length == 0)
+        if (current == null) Apply(AppConfig.Load().Theme);
+        if (current!.Length == 0)
         {
             window.ClearValue(System.Windows.Controls.Control.BackgroundProperty);
             window.ClearValue(System.Windows.Controls.Control.ForegroundProperty);
             return;
         }
+        var dark = current == "dark";
         window.Background = new SolidColorBrush(dark ? Color.FromRgb(32, 32, 32) : Colors.White);
         window.Foreground = new SolidColorBrush(dark ? Colors.WhiteSmoke : Colors.Black);
     }
 
-    private static void SetBrush(Window window, string key, Color color) => window.Resources[key] = new SolidColorBrush(color);
+    private static void SetBrush(string key, Color color) => Application.Current.Resources[key] = new SolidColorBrush(color);
 }
