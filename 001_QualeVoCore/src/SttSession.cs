@@ -241,7 +241,7 @@ public sealed class SttSession
         return _decoder.Transcribe(resampled).Text;
     }
 
-    private static float[] Pcm16ToFloat(ReadOnlySpan<byte> bytes)
+    public static float[] Pcm16ToFloat(ReadOnlySpan<byte> bytes)
     {
         // An odd trailing byte is dropped, since only whole 16-bit little-endian samples are read.
         var n = bytes.Length / 2;

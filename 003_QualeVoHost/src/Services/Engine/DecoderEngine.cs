@@ -14,8 +14,7 @@ public sealed class DecoderEngine(IDecoder decoder) : IEngine
 {
     public Task<ResultEventEnvelope> InferWindowAsync(PcmWindow window, CancellationToken ct) => Task.Run(() =>
     {
-        var pcm = new float[window.Pcm16.Length / 2];
-        for (var i = 0; i < pcm.Length; i++) pcm[i] = BitConverter.ToInt16(window.Pcm16, i * 2) / 32768f;
+        var pcm = SttSession.Pcm16ToFloat(window.Pcm16);
         var text = decoder.Transcribe(Resampler.Resample(pcm, window.SampleRate, 16000)).Text.Trim();
         if (text.Length == 0) return new ResultEventEnvelope();
         var end = window.StartSecond + (double)pcm.Length / window.SampleRate;
