@@ -71,7 +71,7 @@ internal sealed partial class SpeechService
                 return;
             }
             var root = FindAssetRoot();
-            var directory = ModelDirectory();
+            var directory = ResolveDirectory(root, StringTable.GetString136(), StringTable.GetString136());
             try
             {
                 _normalizer ??= new RussianTextNormalizer(new PhraseDictionary(ReadPairs(Resolve(root, "phrases.tsv", "phrases.tsv"))));
