@@ -78,6 +78,26 @@ public sealed class SpeechHostTests(SpeechHostFixture server) : IClassFixture<Sp
     }
 
     [Fact]
+    public async Task Unreadable_trial_record_counts_as_expired_and_stays()
+    {
+        var record = Path.Combine(AppConfig.ConfigDir, "trial");
+        Assert.False(TrialLicense.IsExpired());
+        var saved = File.ReadAllText(record);
+        try
+        {
+            File.WriteAllText(record, "garbage");
+            Assert.True(TrialLicense.IsExpired());
+            var response = await server.Http.GetAsync(server.Url($"?{StringTable.GetString107()}=привет"));
+            Assert.Equal(HttpStatusCode.ServiceUnavailable, response.StatusCode);
+            Assert.Equal("garbage", File.ReadAllText(record));
+        }
+        finally
+        {
+            File.WriteAllText(record, saved);
+        }
+    }
+
+    [Fact]
     public async Task Queue_past_slots_and_allowance_is_refused()
     {
         // One slot and two waiting places (TtsStreams = 1): the fourth job in flight is refused.

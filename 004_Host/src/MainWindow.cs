@@ -39,6 +39,7 @@ public partial class MainWindow : Window {
 		Loaded += OnLoaded;
 		SourceInitialized += OnSourceInitialized;
 		Closing += OnClosing;
+		IsVisibleChanged += OnVisibleChanged;
 		Closed += OnClosed;
 		refreshTimer.Tick += OnRefreshTick;
 		Logger.AddLineHandler(OnAppLogLine);
@@ -75,6 +76,12 @@ public partial class MainWindow : Window {
 		e.Cancel = true;
 		refreshTimer.Stop();
 		Hide();
+	}
+
+	/// <summary>Loaded is raised once, so showing the hidden window again restarts the timer here.</summary>
+	private void OnVisibleChanged(object sender, DependencyPropertyChangedEventArgs e) {
+		if ((bool)e.NewValue && IsLoaded)
+			refreshTimer.Start();
 	}
 
 	/// <summary>

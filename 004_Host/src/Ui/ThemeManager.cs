@@ -14,38 +14,29 @@ internal sealed record ThemeItem(string Id, string Label)
 
 /// <summary>
 /// Темы окон: кисти состояний (ключи, которые ищут окна через FindResource) и цвета окна.
-/// Выбранная тема применяется ко всем присоединённым окнам.
+/// Выбранная тема применяется ко всем открытым окнам приложения.
 /// </summary>
 internal static class ThemeManager
 {
     public static readonly ThemeItem[] Themes = [new("", "Системная"), new("light", "Светлая"), new("dark", "Тёмная")];
 
-    private static readonly List<Window> Windows = [];
     private static string? current;
 
-    /// <summary>Окно получает тему сейчас и при каждой следующей смене.</summary>
-    public static void Attach(Window window)
-    {
-        if (!Windows.Contains(window))
-        {
-            Windows.Add(window);
-            window.Closed += (_, _) => Windows.Remove(window);
-        }
-        Apply(window);
-    }
+    /// <summary>Окно получает тему сейчас; следующие смены доходят до него как до открытого окна приложения.</summary>
+    public static void Attach(Window window) => Apply(window);
 
-    /// <summary>Тема процесса: кисти состояний в ресурсах приложения (их ищут окна), цвета всех присоединённых окон.</summary>
+    /// <summary>Тема процесса: кисти состояний в ресурсах приложения (их ищут окна), цвета всех открытых окон.</summary>
     public static void Apply(string id)
     {
         current = id;
-        var dark = id == "dark";
-        // Brushes for states: warning, idle, running, error, plain text.
+        // Brushes for states: warning, running, idle, error, and the status text of a TextBox,
+        // whose background stays white in every theme.
         SetBrush(StringTable.GetString313(), Color.FromRgb(230, 160, 30));
-        SetBrush(StringTable.GetString320(), Color.FromRgb(140, 140, 140));
-        SetBrush(StringTable.GetString323(), Color.FromRgb(46, 160, 67));
+        SetBrush(StringTable.GetString320(), Color.FromRgb(46, 160, 67));
+        SetBrush(StringTable.GetString323(), Color.FromRgb(140, 140, 140));
         SetBrush(StringTable.GetString330(), Color.FromRgb(210, 60, 50));
-        SetBrush(StringTable.GetString654(), dark ? Colors.WhiteSmoke : Colors.Black);
-        foreach (var window in Windows.ToArray()) Apply(window);
+        SetBrush(StringTable.GetString654(), Colors.Black);
+        foreach (Window window in Application.Current.Windows) Apply(window);
     }
 
     public static void Apply(Window window)

@@ -16,10 +16,18 @@ namespace ZalriNor.App
 
         private static DateTime ReadOrRecordFirstStart()
         {
-            if (File.Exists(FilePath)
-                && DateTime.TryParse(File.ReadAllText(FilePath).Trim(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var recorded))
-                return recorded;
-            // A missing or unreadable record starts the trial now and is written back.
+            // A record that exists but can't be read counts as expired and is left as it is.
+            if (File.Exists(FilePath))
+            {
+                try
+                {
+                    if (DateTime.TryParse(File.ReadAllText(FilePath).Trim(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var recorded))
+                        return recorded;
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+                return DateTime.MinValue;
+            }
+            // Only a missing record starts the trial now and is written down.
             var now = DateTime.UtcNow;
             Directory.CreateDirectory(AppConfig.ConfigDir);
             File.WriteAllText(FilePath, now.ToString("O", CultureInfo.InvariantCulture));
