@@ -57,44 +57,32 @@ public sealed class SpeechHostTests(SpeechHostFixture server) : IClassFixture<Sp
     }
 
     [Fact]
-    public async Task Expired_trial_refuses_synthesis()
+    public Task Expired_trial_refuses_synthesis()
+        => RefusedWithTrialRecord(DateTime.UtcNow.AddDays(-TrialLicense.TrialDays - 1).ToString("O"));
+
+    [Fact]
+    public Task Unreadable_trial_record_counts_as_expired_and_stays() => RefusedWithTrialRecord("garbage");
+
+    /// <summary>With the trial record replaced by content, synthesis is refused and the record is left as it is.</summary>
+    private async Task RefusedWithTrialRecord(string content)
     {
         var record = Path.Combine(AppConfig.ConfigDir, "trial");
         Assert.False(TrialLicense.IsExpired());
         var saved = File.ReadAllText(record);
         try
         {
-            File.WriteAllText(record, DateTime.UtcNow.AddDays(-TrialLicense.TrialDays - 1).ToString("O"));
+            File.WriteAllText(record, content);
             Assert.True(TrialLicense.IsExpired());
             var response = await server.Http.GetAsync(server.Url($"?{StringTable.GetString107()}=привет"));
             Assert.Equal(HttpStatusCode.ServiceUnavailable, response.StatusCode);
             Assert.Equal(StringTable.GetString27(), await response.Content.ReadAsStringAsync());
+            Assert.Equal(content, File.ReadAllText(record));
         }
         finally
         {
             File.WriteAllText(record, saved);
         }
         Assert.InRange(TrialLicense.GetDaysLeft(), 1, TrialLicense.TrialDays);
-    }
-
-    [Fact]
-    public async Task Unreadable_trial_record_counts_as_expired_and_stays()
-    {
-        var record = Path.Combine(AppConfig.ConfigDir, "trial");
-        Assert.False(TrialLicense.IsExpired());
-        var saved = File.ReadAllText(record);
-        try
-        {
-            File.WriteAllText(record, "garbage");
-            Assert.True(TrialLicense.IsExpired());
-            var response = await server.Http.GetAsync(server.Url($"?{StringTable.GetString107()}=привет"));
-            Assert.Equal(HttpStatusCode.ServiceUnavailable, response.StatusCode);
-            Assert.Equal("garbage", File.ReadAllText(record));
-        }
-        finally
-        {
-            File.WriteAllText(record, saved);
-        }
     }
 
     [Fact]

@@ -82,7 +82,6 @@ public static class NumberWords
         {
             yield return Tens[rest / 10];
             rest %= 10;
-            if (rest == 0) yield break;
         }
         if (rest == 0) yield break;
         yield return feminine && rest == 1 ? "одна" : feminine && rest == 2 ? "две" : Units[rest];

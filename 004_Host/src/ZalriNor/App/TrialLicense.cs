@@ -50,8 +50,10 @@ namespace ZalriNor.App
 
         public static bool IsExpiringSoon() => GetDaysLeft() <= 3;
 
-        public static string Notice => IsExpired()
-            ? "Пробный период истёк: синтез речи и серверы недоступны"
-            : $"Пробный период: осталось дней {GetDaysLeft()} из {TrialDays}";
+        public static string Notice => GetDaysLeft() switch
+        {
+            0 => "Пробный период истёк: синтез речи и серверы недоступны",
+            var left => $"Пробный период: осталось дней {left} из {TrialDays}",
+        };
     }
 }
