@@ -84,6 +84,7 @@ public sealed class CoreTests
     [InlineData("минус пять", "-5")]
     [InlineData("три точка четырнадцать", "3.14")]
     [InlineData("Привет мир", "Привет мир")]
+    [InlineData("(пять)", "(5)")]
     public void Numberator_turns_number_words_into_digits(string input, string expected)
         => Assert.Equal(expected, Numberator.Convert(input));
 

@@ -222,6 +222,12 @@ public sealed class RecognitionClientTests(ServerFixture server) : IClassFixture
         var text = await SpeechRecognizer.RecognizeAsync(server.Host.Url, 4, t => { lock (partials) partials.Add(t); });
         Assert.StartsWith("речь ", text);
         Assert.NotEmpty(partials);
+        // Each partial is the committed text plus the current hypothesis, never hypotheses run together.
+        Assert.All(partials, p => Assert.True(p.Split("речь ").Length <= text.Split("речь ").Length, p));
+        // A chunk handler that fails once fails the capture, though the chunks after it succeed.
+        var handled = 0;
+        await Assert.ThrowsAsync<IOException>(() => WaveIn.CaptureWithFallbackAsync(1, _ => { },
+            _ => Interlocked.Increment(ref handled) == 1 ? throw new IOException() : Task.CompletedTask));
     }
 
     [Fact]
@@ -258,11 +264,12 @@ public sealed class BenchmarkTests(SpeechHostFixture speech) : IClassFixture<Spe
     {
         var report = Path.Combine(Directory.CreateTempSubdirectory().FullName, "report.txt");
         var code = await Transcriber.RunAsync([StringTable.GetString44(), StringTable.GetString353(), StringTable.GetString48(), report,
-            StringTable.GetString45(), $"http://127.0.0.1:{speech.Config.Port}/tts", StringTable.GetString47(), "0.5"]);
+            StringTable.GetString45(), $"http://127.0.0.1:{speech.Config.Port}/tts", StringTable.GetString47(), "0.5", StringTable.GetString49(), "0.4"]);
         var lines = File.ReadAllText(report).Split(StringTable.GetString348());
         Assert.Equal(0, code);
         var answers = lines.Where(l => l.StartsWith(StringTable.GetString440() + "0")).ToList();
-        Assert.NotEmpty(answers);
+        // A request every 0.4 s for 0.5 s: at most two, the loop ends where the next wait would pass the deadline.
+        Assert.InRange(answers.Count, 1, 2);
         Assert.All(answers, l => Assert.Matches(StringTable.GetString428() + "[45]0[0-9]" + StringTable.GetString428(), l));
     }
 

@@ -186,5 +186,14 @@ public sealed class ServerRulesTests
         File.WriteAllText(cos1, "COS1 encrypted");
         Assert.Throws<InvalidOperationException>(() => TlsSetup.EnsureCert(Path.Combine(dir, "localhost.pem"), cos1));
         Assert.Throws<FileNotFoundException>(() => TlsSetup.EnsureCert(cos1 + ".crt", cos1));
+
+        // An expired self-signed certificate on disk (same key) is replaced by a fresh one.
+        using var rsa = System.Security.Cryptography.RSA.Create();
+        rsa.ImportFromPem(File.ReadAllText(Path.Combine(dir, "localhost.key")));
+        var request = new System.Security.Cryptography.X509Certificates.CertificateRequest("CN=localhost", rsa,
+            System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1);
+        File.WriteAllText(Path.Combine(dir, "localhost.pem"),
+            request.CreateSelfSigned(DateTimeOffset.UtcNow.AddYears(-3), DateTimeOffset.UtcNow.AddYears(-1)).ExportCertificatePem());
+        Assert.True(TlsSetup.EnsureCert("", "").Cert.NotAfter > DateTime.Now);
     }
 }

@@ -34,6 +34,7 @@ public sealed class VoskTests(ServerFixture server) : IClassFixture<ServerFixtur
         Assert.All(texts, t => Assert.StartsWith("речь ", t.Text));
         Assert.Equal(["речь 1.00 с", "речь 1.00 с", "речь 0.50 с"], texts.Select(t => string.Join(' ', t.Text.Split(' ')[..3])));
         Assert.Equal(2, texts[2].Words[0].StartTime.Seconds);
+        Assert.Equal((2, 500_000_000), (texts[2].Words[0].EndTime.Seconds, texts[2].Words[0].EndTime.Nanos));
     }
 
     [Fact]

@@ -423,7 +423,7 @@ namespace Accentuation
 
             // Dash variants are folded into one hyphen so later patterns only have to match a
             // single dash character.
-            text = text.Replace('-', '-')
+            text = text.Replace('—', '-')
                 .Replace('–', '-')
                 .Replace('−', '-');
             text = SymbolPattern.Replace(text, StringTable.GetString400());
@@ -542,11 +542,10 @@ namespace Accentuation
                 new List<string>(text.Length);
             for (var index = 0; index < text.Length; index++)
             {
-                // The vowel check looks at the next letter, but only while at least two letters
-                // follow. The last two letters of a run therefore always get the form used when no
-                // vowel follows.
+                // The vowel check looks at the next letter, so only the last letter of a run
+                // always gets the form used when no vowel follows.
                 var beforeVowel =
-                    index + 2 < text.Length &&
+                    index + 1 < text.Length &&
                     StringTable.GetString404().Contains(text[index + 1]);
                 parts.Add(SpellCyrillicLetter(text[index], beforeVowel));
             }

@@ -19,7 +19,7 @@ public sealed class YoRestorer : IDisposable
     {
         _data = data;
         // One intra-op thread per session keeps each inference single-threaded.
-        var options = new Microsoft.ML.OnnxRuntime.SessionOptions { IntraOpNumThreads = 1 };
+        using var options = new Microsoft.ML.OnnxRuntime.SessionOptions { IntraOpNumThreads = 1 };
         _session = FileLoader.CreateSession(modelPath, options);
     }
 
@@ -92,9 +92,10 @@ public sealed class YoRestorer : IDisposable
                 int stressError  = stressIdx[wi];
                 bool stressPredict = stressProbs[wi][stressError] > (doYo ? 0.5f : 1f);
 
-                // With an existing marker, each segment's vowel count becomes a vowel ordinal;
-                // this treats a marker as standing after the stressed vowel's segment.
-                List<int> pluses = hasMarker ? lower.Split(_data.YoMarker).Select(CountVowels).ToList() : [accError];
+                // With an existing marker, the vowels before each marker give the ordinal of the
+                // stressed vowel, which the marker stands in front of.
+                int vowelsBefore = 0;
+                List<int> pluses = hasMarker ? lower.Split(_data.YoMarker)[..^1].Select(s => vowelsBefore += CountVowels(s)).ToList() : [accError];
                 var (pluses2, whereTo, nOcc, firstOcc) = FindPluses(lower, pluses, [stressError]);
 
                 // A word with no vowels gets neither ё nor a marker.

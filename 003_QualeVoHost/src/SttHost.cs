@@ -101,7 +101,18 @@ public sealed class SttHost(SttConfig cfg)
             instances = server.ModelInstances
         }));
 
-        await app.StartAsync(ct);
+        try
+        {
+            await app.StartAsync(ct);
+        }
+        catch
+        {
+            // A failed start (the port in use, say) releases the host and the loaded models.
+            await app.DisposeAsync();
+            server.Dispose();
+            Server = null;
+            throw;
+        }
         _app = app;
         // An address that does not parse still appears here as exposed, even though Kestrel only
         // listens on 127.0.0.1.

@@ -142,8 +142,8 @@ public sealed class SttServer
             ? $"декод в среднем {decodeMs / (double)decodeCount:F0} мс (окон {decodeCount})"
             : "декода не было";
 
-        // The hh:mm:ss format drops whole days, so 26 hours of uptime shows as 02:00:00.
-        Log.Info($"STATS работает {up:hh\\:mm\\:ss} · потоков {active}/{(_cfg.MaxStreams > 0 ? _cfg.MaxStreams.ToString() : "без ограничений")}" +
+        // Whole hours, then minutes and seconds: 26 hours of uptime shows as 26:00:00.
+        Log.Info($"STATS работает {(int)up.TotalHours:00}:{up:mm\\:ss} · потоков {active}/{(_cfg.MaxStreams > 0 ? _cfg.MaxStreams.ToString() : "без ограничений")}" +
                  (ModelInstances > 1 ? $", копий модели {ModelInstances}" : "") +
                  $" · финалов {finals}, промежуточных {partials} · аудио {audioMs / 1000.0:F1} с · {decode}");
     }

@@ -78,9 +78,9 @@ public static class TlsSetup
         var certPath = Path.Combine(dir, "localhost.pem");
         var keyPath = Path.Combine(dir, "localhost.key");
 
-        // Regenerates when either file is missing, overwriting the survivor so that the key and
-        // certificate stay a matching pair.
-        if (!File.Exists(certPath) || !File.Exists(keyPath))
+        // Regenerates when either file is missing or the certificate has expired, overwriting both
+        // so that the key and certificate stay a matching pair.
+        if (!File.Exists(certPath) || !File.Exists(keyPath) || IsExpired(certPath))
         {
             Directory.CreateDirectory(dir);
             using var rsa = RSA.Create(2048);
@@ -98,13 +98,19 @@ public static class TlsSetup
                 new OidCollection { new("1.3.6.1.5.5.7.3.1") }, critical: false));
 
             // The start date is backdated a day to tolerate client clock skew. The certificate is
-            // valid for two years from generation, and an expired one on disk is reused unchanged.
+            // valid for two years from generation.
             using var cert = req.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(2));
             File.WriteAllText(certPath, cert.ExportCertificatePem());
             File.WriteAllText(keyPath, rsa.ExportPkcs8PrivateKeyPem());
         }
 
         return LoadPem(certPath, keyPath);
+    }
+
+    private static bool IsExpired(string certPath)
+    {
+        using var cert = X509Certificate2.CreateFromPem(File.ReadAllText(certPath));
+        return cert.NotAfter <= DateTime.Now;
     }
 
     private static X509Certificate2 LoadPem(string certPath, string keyPath)

@@ -27,6 +27,8 @@ public partial class MainWindow : Window {
 		Interval = TimeSpan.FromSeconds(1),
 	};
 	private bool suppressVoiceChange;
+	// Set while a Speak request runs, so the refresh tick leaves the Speak button disabled.
+	private bool speaking;
 	private CancellationTokenSource? recognitionCts;
 	private string lastVoiceKey = StringTable.GetString10();
 
@@ -118,7 +120,7 @@ public partial class MainWindow : Window {
 		serverToggleButton.IsEnabled = !busy;
 		modelToggleButton.IsEnabled = !busy;
 		refreshButton.IsEnabled = !busy;
-		speakButton.IsEnabled = !busy;
+		speakButton.IsEnabled = !busy && !speaking;
 		// While busy, the lights and texts show a waiting state and the voice refresh is skipped
 		// until the next tick after busy clears.
 		if (busy) {
@@ -294,6 +296,7 @@ public partial class MainWindow : Window {
 		// With no voice selected, an empty voice id is sent and the id doubles as the logged name.
 		string voiceId = voice?.GetFirstText() ?? StringTable.GetString10();
 		string voiceName = voice?.GetSecondText() ?? voiceId;
+		speaking = true;
 		speakButton.IsEnabled = false;
 		string url = $"{StringTable.GetString499()}{port}{StringTable.GetString403()}{Uri.EscapeDataString(text)}{StringTable.GetString405()}{StringTable.GetString643()}{StringTable.GetString644()}{Uri.EscapeDataString(voiceId)}{StringTable.GetString404()}{host.GetConfig().SampleRate}";
 		try {
@@ -313,6 +316,7 @@ public partial class MainWindow : Window {
 				MessageBox.Show(this, StringTable.GetString651() + ex.Message, StringTable.GetString5(), MessageBoxButton.OK, MessageBoxImage.Warning);
 			}
 		} finally {
+			speaking = false;
 			speakButton.IsEnabled = true;
 			UpdateMemory();
 		}

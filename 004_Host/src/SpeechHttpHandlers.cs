@@ -66,19 +66,21 @@ namespace Host
                     streamContext.WriteBody,
                     streamContext.WriteEncodedBody);
             }
-            catch (InvalidRequestException)
+            // Once streaming has started no status can be set, so these errors go to the last
+            // handler, which logs them.
+            catch (InvalidRequestException) when (!streamContext.Response.HasStarted)
             {
                 await WriteTextAsync(streamContext.Response, 400, StringTable.GetString596());
             }
-            catch (ArgumentException)
+            catch (ArgumentException) when (!streamContext.Response.HasStarted)
             {
                 await WriteTextAsync(streamContext.Response, 400, StringTable.GetString597());
             }
-            catch (EngineUnavailableException)
+            catch (EngineUnavailableException) when (!streamContext.Response.HasStarted)
             {
                 await WriteTextAsync(streamContext.Response, 503, StringTable.GetString127());
             }
-            catch (LicenseExpiredException)
+            catch (LicenseExpiredException) when (!streamContext.Response.HasStarted)
             {
                 await WriteTextAsync(streamContext.Response, 503, StringTable.GetString27());
             }

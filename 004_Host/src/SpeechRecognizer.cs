@@ -19,9 +19,11 @@ namespace Host
                 ServerCertificateCustomValidationCallback = System.Net.Http.HttpClientHandler.DangerousAcceptAnyServerCertificateValidator
             };
 
+            // The channel owns the handler, so disposing the channel releases its connections too.
             var options = new GrpcChannelOptions
             {
-                HttpHandler = httpHandler
+                HttpHandler = httpHandler,
+                DisposeHttpClient = true
             };
 
             return GrpcChannel.ForAddress(endpoint, options);
@@ -59,8 +61,9 @@ namespace Host
                         }
                         else
                         {
-                            // Partials accumulate until a final chunk clears them.
-                            sbCurrent.Append(text);
+                            // Each partial holds the whole current hypothesis, so it replaces the
+                            // pending one until a final chunk clears it.
+                            sbCurrent.Clear().Append(text);
                             partialCallback($"{sbCommitted}{sbCurrent}".Trim());
                         }
                     }

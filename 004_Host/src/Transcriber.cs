@@ -145,12 +145,16 @@ internal static class Transcriber
 
             if (minIntervalSeconds > 0.0)
             {
-                // Pads each request out to at least the minimum interval. The wait is skipped when
-                // it would go past the deadline, which ends the loop sooner.
+                // Pads each request out to at least the minimum interval. A wait that would go past
+                // the deadline ends the loop instead.
                 long remaining = (long)(minIntervalSeconds * 1000.0) - (clock.ElapsedMilliseconds - started);
                 if (remaining > 0 && clock.ElapsedMilliseconds + remaining < deadline)
                 {
                     await Task.Delay((int)remaining);
+                }
+                else if (remaining > 0)
+                {
+                    break;
                 }
             }
         }
@@ -194,7 +198,7 @@ internal static class Transcriber
                         {
                             // Only final results make up the transcript. Partial results are
                             // logged but not kept.
-                            transcript.Append(text).Append(' ');
+                            lock (transcript) transcript.Append(text).Append(' ');
                         }
                         long sent = Interlocked.Read(ref bytesSent);
                         log(Localization.StringTable.GetString679() + Format(index) + Localization.StringTable.GetString428() + (chunk.Final ? Localization.StringTable.GetString84() : Localization.StringTable.GetString680()) + Localization.StringTable.GetString428() + Format(clock.ElapsedMilliseconds) + Localization.StringTable.GetString428() + Format(sent * 1000L / (2L * sampleRate)) + Localization.StringTable.GetString428() + Format(text.Length));
@@ -299,7 +303,7 @@ internal static class Transcriber
         {
             // If the reader does not finish in time, it is left running and the stream counts a
             // failure. Leaving the using block then disposes the call while the reader may still
-            // be reading.
+            // be reading, so the transcript is read under its lock.
             await reader.WaitAsync(TimeSpan.FromSeconds(waitSeconds));
         }
         catch (TimeoutException)
@@ -311,7 +315,9 @@ internal static class Transcriber
         // Converts the last send time from timestamp ticks onto the shared clock's millisecond
         // scale, using the first send as the common reference. Zero means no chunk was ever sent.
         long lastSentMs = (lastSentTimestamp == 0) ? 0 : firstSendMs + (lastSentTimestamp - startTimestamp) * 1000L / Stopwatch.Frequency;
-        log(Localization.StringTable.GetString433() + Format(index) + Localization.StringTable.GetString428() + Sanitize(transcript.ToString().Trim()));
+        string transcriptText;
+        lock (transcript) transcriptText = transcript.ToString().Trim();
+        log(Localization.StringTable.GetString433() + Format(index) + Localization.StringTable.GetString428() + Sanitize(transcriptText));
         log(Localization.StringTable.GetString434() + Format(index) + Localization.StringTable.GetString435() + Format(chunksSent) + Localization.StringTable.GetString436() + Format(totalLagMs) + Localization.StringTable.GetString437() + Format(maxLagMs) + Localization.StringTable.GetString428() + Localization.StringTable.GetString438() + Format(lastSentMs) + Localization.StringTable.GetString439() + Format(bytesSent * 1000L / (2L * sampleRate)));
 
         return failures;

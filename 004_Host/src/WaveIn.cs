@@ -136,8 +136,11 @@ namespace Host {
 				if (context.CaptureError != null)
 					throw new InvalidOperationException (StringTable.GetString559 () + context.CaptureError.Message);
 			} finally {
-				// Headers are unprepared and freed before the pinned buffers are released, so the
-				// driver never holds a pointer to unpinned memory.
+				// A failure after buffers were queued leaves them with the driver, so they are
+				// returned (not re-queued) first. Headers are unprepared and freed before the pinned
+				// buffers are released, so the driver never holds a pointer to unpinned memory.
+				Volatile.Write (ref context.StopFlag, 1);
+				WaveInReset (context.WaveHandle);
 				for (int i = 0; i < 4; i++) {
 					if (headers[i] != IntPtr.Zero) {
 						WaveInUnprepareHeader (context.WaveHandle, headers[i], Marshal.SizeOf<WaveHeader> ());
@@ -162,7 +165,8 @@ namespace Host {
 				var continuation = new ChunkContinuation () { Chunk = chunk, Owner = this };
 				lock (SyncRoot) {
 					// Chaining onto the previous task keeps chunks in order and runs at most one
-					// handler at a time; Unwrap waits for the handler's own task.
+					// handler at a time; Unwrap waits for the handler's own task. A failed handler
+					// ends the chain, so its fault reaches the last task, which the capture awaits.
 					PendingTask = PendingTask.ContinueWith (continuation.InvokeOnChunk, CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default).Unwrap ();
 				}
 			}
@@ -194,7 +198,7 @@ namespace Host {
 		sealed class ChunkContinuation {
 			public byte[] Chunk;
 			public CaptureContext Owner;
-			internal Task InvokeOnChunk (Task previous) { return Owner.ChunkHandler (Chunk); }
+			internal Task InvokeOnChunk (Task previous) { return previous.IsFaulted ? previous : Owner.ChunkHandler (Chunk); }
 		}
 	}
 }

@@ -44,7 +44,7 @@ public sealed class SileroVad : IDisposable
         if (!File.Exists(path))
             throw new FileNotFoundException("Silero VAD не найден: " + path);
 
-        var opts = new SessionOptions
+        using var opts = new SessionOptions
         {
             LogSeverityLevel = OrtLoggingLevel.ORT_LOGGING_LEVEL_ERROR,
             IntraOpNumThreads = 1,

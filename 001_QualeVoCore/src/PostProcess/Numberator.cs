@@ -21,9 +21,9 @@ public static class Numberator
             return text;
         }
 
-        // Each empty string in text2numerals is a slot for one parsed number, in order. results
-        // and rawTokens both hold one entry per slot, so one counter indexes both.
-        var (results, text2numerals, rawTokens) = Parse(text);
+        // Each empty string in text2numerals is a slot for one parsed number, in order. results,
+        // rawTokens and prefixes hold one entry per slot, so one counter indexes all three.
+        var (results, text2numerals, rawTokens, prefixes) = Parse(text);
         // Only reachable for blank input, whose Parse result has no text slots. Whitespace-only
         // text therefore comes back empty rather than unchanged.
         if (text2numerals.Count == 0)
@@ -39,9 +39,9 @@ public static class Numberator
             // splitting on whitespace, so they are never empty.
             if (text2numerals[i].Length == 0)
             {
-                output.Append(PyStr(results[numeralCounter].Value));
-                // rawTokens holds the punctuation that trailed the last word of the number. For
-                // "пять," the slot prints "5" and then ",".
+                output.Append(prefixes[numeralCounter]).Append(PyStr(results[numeralCounter].Value));
+                // prefixes holds the punctuation before the first word of the number, rawTokens the
+                // punctuation that trailed its last word. For "(пять," the slot prints "(", "5", ",".
                 output.Append(rawTokens[numeralCounter]);
                 numeralCounter++;
             }
@@ -104,7 +104,7 @@ public static class Numberator
     private static readonly Regex Ws = new(@"\s+", RegexOptions.Compiled);
     private static readonly Regex DigitHyphenRe = new(@"^([а-яё]+)-([а-яё]+)$", RegexOptions.Compiled);
 
-    private static (List<ParserResult>, List<string>, List<string>) Parse(string text)
+    private static (List<ParserResult>, List<string>, List<string>, List<string>) Parse(string text)
     {
         var raw = text.Trim();
         // Matching uses the lowercased copy. Non-numeral words are emitted from the raw copy, so
@@ -115,7 +115,7 @@ public static class Numberator
         {
             // Blank input after trimming yields one result of 0 with error 1.0 but no text slots,
             // so Convert returns an empty string.
-            return ([new ParserResult(PyNum.Int(0), 1.0)], [], []);
+            return ([new ParserResult(PyNum.Int(0), 1.0)], [], [], []);
         }
 
         var rawTokens = Ws.Split(text);
@@ -147,6 +147,7 @@ public static class Numberator
         var sectionTokens = new List<NumericToken>();
         var textNumbers = new List<string>();
         var result = new List<string>();
+        var prefixes = new List<string>();
         var haveNumbers = false;
         var lastLevel = 0;
 
@@ -333,6 +334,7 @@ public static class Numberator
                     {
                         textNumbers.Add(string.Empty);
                         result.Add(string.Empty);
+                        prefixes.Add(token[..(token.Length - token.TrimStart(Punctuation.ToCharArray()).Length)]);
                         haveNumbers = true;
                     }
 
@@ -340,7 +342,7 @@ public static class Numberator
 
                     // Trailing punctuation of the numeral's last word is kept. Each later word
                     // overwrites it, so only the final suffix of the run survives.
-                    var nonNumSuffix = token[tokenClean.Length..];
+                    var nonNumSuffix = token.TrimStart(Punctuation.ToCharArray())[tokenClean.Length..];
                     if (nonNumSuffix.Length > 0)
                     {
                         result[result.Count - 1] = nonNumSuffix;
@@ -523,7 +525,7 @@ public static class Numberator
             parsed.Add(new ParserResult(new PyNum(resultNum, resultIsFloat), totalError));
         }
 
-        return (parsed, textNumbers, result);
+        return (parsed, textNumbers, result, prefixes);
     }
 
     private static double ErrorOf(NumericToken token) => token.Error;

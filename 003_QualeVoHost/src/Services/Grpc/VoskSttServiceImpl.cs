@@ -193,8 +193,8 @@ public sealed class VoskSttServiceImpl : global::Vosk.Stt.V1.Vosk.VoskBase
             var words = result.WordResults.Select(w => new WordInfo
             {
                 Word = w.Word,
-                StartTime = new Google.Protobuf.WellKnownTypes.Duration { Seconds = (long)w.StartSecond },
-                EndTime = new Google.Protobuf.WellKnownTypes.Duration { Seconds = (long)w.EndSecond }
+                StartTime = Google.Protobuf.WellKnownTypes.Duration.FromTimeSpan(TimeSpan.FromSeconds(w.StartSecond)),
+                EndTime = Google.Protobuf.WellKnownTypes.Duration.FromTimeSpan(TimeSpan.FromSeconds(w.EndSecond))
             }).ToList();
 
             var alternative = new SpeechRecognitionAlternative
