@@ -330,11 +330,12 @@ public static class Numberator
                 // add result to phrase or save src token for non numeral words
                 if (numerals[0] != null)
                 {
+                    var unprefixed = token.TrimStart(Punctuation.ToCharArray());
                     if (!haveNumbers)
                     {
                         textNumbers.Add(string.Empty);
                         result.Add(string.Empty);
-                        prefixes.Add(token[..(token.Length - token.TrimStart(Punctuation.ToCharArray()).Length)]);
+                        prefixes.Add(token[..(token.Length - unprefixed.Length)]);
                         haveNumbers = true;
                     }
 
@@ -342,7 +343,7 @@ public static class Numberator
 
                     // Trailing punctuation of the numeral's last word is kept. Each later word
                     // overwrites it, so only the final suffix of the run survives.
-                    var nonNumSuffix = token.TrimStart(Punctuation.ToCharArray())[tokenClean.Length..];
+                    var nonNumSuffix = unprefixed[tokenClean.Length..];
                     if (nonNumSuffix.Length > 0)
                     {
                         result[result.Count - 1] = nonNumSuffix;
