@@ -94,7 +94,7 @@ public sealed class SttModel : IDecoder, IDisposable
     {
         using var fs = File.OpenRead(path);
         // Lowercase hex output; the comparison ignores case anyway.
-        return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(fs)).ToLowerInvariant();
+        return Convert.ToHexString(SHA256.HashData(fs)).ToLowerInvariant();
     }
 
     public void Dispose()

@@ -41,7 +41,7 @@ public sealed class SttHost(SttConfig cfg)
         // Example: 8 instances with max_streams 3 gives 3; max_streams 0 means no stream limit and
         // keeps 8. The result is always kept between 1 and 32.
         var copies = Math.Clamp(cfg.MaxStreams > 0 ? Math.Min(cfg.ModelInstances, cfg.MaxStreams)
-                                                   : cfg.ModelInstances, 1, 32);
+                                                   : cfg.ModelInstances, 1, SttModelPool.MaxInstances);
         // лимит потоков должен воплощаться в ресурсах: свыше max_streams копии модели не нужны (иначе лимит
         // на бумаге, а фактическая параллельность - min(лимит, копии))
         if (copies != cfg.ModelInstances)

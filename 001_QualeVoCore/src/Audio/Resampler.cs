@@ -58,10 +58,10 @@ public static class Resampler
         int step = inRate / g;
         // When downsampling, the kernel widens by the rate ratio so the lower cutoff still gets
         // enough taps; 48k to 16k gives 288.
-        int taps = (int)Math.Ceiling(TapsPerOutput * Math.Max(1.0, (double)inRate / (double)outRate));
+        int taps = (int)Math.Ceiling(TapsPerOutput * Math.Max(1.0, (double)inRate / outRate));
         // The cutoff is a fraction of the lower Nyquist rate, so it stays just under half the
         // output rate when downsampling; this suppresses aliasing.
-        double cutoff = CutoffFraction * Math.Min(1.0, (double)outRate / (double)inRate) / 2.0;
+        double cutoff = CutoffFraction * Math.Min(1.0, (double)outRate / inRate) / 2.0;
         var weights = new double[phases][];
         var starts = new int[phases];
         for (int p = 0; p < phases; p++)

@@ -93,11 +93,11 @@ public sealed class SileroVad : IDisposable
         var results = outputs.ToArray();
 
         //  output[0] — вероятность речи
-        float p = ((DisposableNamedOnnxValue)results[0]).AsTensor<float>()[0, 0];
+        float p = results[0].AsTensor<float>()[0, 0];
 
         //  output[1] = "hn" (2×1×64), output[2] = "cn" (2×1×64) — новое состояние
-        var hn = ((DisposableNamedOnnxValue)results[1]).AsTensor<float>();
-        var cn = ((DisposableNamedOnnxValue)results[2]).AsTensor<float>();
+        var hn = results[1].AsTensor<float>();
+        var cn = results[2].AsTensor<float>();
         int i = 0;
         // The new hn/cn values are copied element by element into the existing arrays, so callers
         // holding H and C see the update.

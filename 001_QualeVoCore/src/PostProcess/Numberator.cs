@@ -22,8 +22,8 @@ public static class Numberator
         }
 
         // Each empty string in text2numerals is a slot for one parsed number, in order. results,
-        // rawTokens and prefixes hold one entry per slot, so one counter indexes all three.
-        var (results, text2numerals, rawTokens, prefixes) = Parse(text);
+        // suffixes and prefixes hold one entry per slot, so one counter indexes all three.
+        var (results, text2numerals, suffixes, prefixes) = Parse(text);
         // Only reachable for blank input, whose Parse result has no text slots. Whitespace-only
         // text therefore comes back empty rather than unchanged.
         if (text2numerals.Count == 0)
@@ -40,9 +40,9 @@ public static class Numberator
             if (text2numerals[i].Length == 0)
             {
                 output.Append(prefixes[numeralCounter]).Append(PyStr(results[numeralCounter].Value));
-                // prefixes holds the punctuation before the first word of the number, rawTokens the
+                // prefixes holds the punctuation before the first word of the number, suffixes the
                 // punctuation that trailed its last word. For "(пять," the slot prints "(", "5", ",".
-                output.Append(rawTokens[numeralCounter]);
+                output.Append(suffixes[numeralCounter]);
                 numeralCounter++;
             }
             else
@@ -64,23 +64,23 @@ public static class Numberator
     /// Строковое представление числа как в Python str().
     internal static string PyStr(PyNum n)
     {
-        if (!n.F)
+        if (!n.IsFloat)
         {
             // Integers are rounded half-to-even before the cast to long, so a value such as 2.5
             // prints as "2". Values outside the long range do not survive the cast intact.
-            return ((long)Math.Round(n.V, MidpointRounding.ToEven)).ToString(CultureInfo.InvariantCulture);
+            return ((long)Math.Round(n.Value, MidpointRounding.ToEven)).ToString(CultureInfo.InvariantCulture);
         }
 
         // Whole floats get ".0", as in Python, so 3.0 prints "3.0" rather than "3". The 1e16 bound
         // keeps large values on the round-trip path.
-        if (n.V == Math.Floor(n.V) && Math.Abs(n.V) < 1e16)
+        if (n.Value == Math.Floor(n.Value) && Math.Abs(n.Value) < 1e16)
         {
-            return n.V.ToString("F0", CultureInfo.InvariantCulture) + ".0";
+            return n.Value.ToString("F0", CultureInfo.InvariantCulture) + ".0";
         }
 
         // The "R" format gives the shortest round-trip digits. The exponent is lowercased so that
         // 1E+20 reads "1e+20".
-        return n.V.ToString("R", CultureInfo.InvariantCulture).Replace("E", "e");
+        return n.Value.ToString("R", CultureInfo.InvariantCulture).Replace("E", "e");
     }
 
     private static string FloatPostprocessing(string text)
@@ -146,7 +146,7 @@ public static class Numberator
         var words2numbers = new List<List<NumericToken>>();
         var sectionTokens = new List<NumericToken>();
         var textNumbers = new List<string>();
-        var result = new List<string>();
+        var suffixes = new List<string>();
         var prefixes = new List<string>();
         var haveNumbers = false;
         var lastLevel = 0;
@@ -283,11 +283,11 @@ public static class Numberator
                     // тридцать" (same level), "пять двадцать" (rising to 3 or below), or a teen
                     // followed by a lower unit. Each such case gives separate numbers.
                     lastLevel = numerals[numerals.Count - 1].Numeral.Level;
-                    var firstIsHundreds = numerals[0].Numeral.IsElevenToNineteen;
+                    var firstIsTeen = numerals[0].Numeral.IsElevenToNineteen;
                     if (lastLevel != 0 && lastLevelOld != 0)
                     {
                         if ((lastLevelOld < lastLevel && lastLevel <= 3) || lastLevel == lastLevelOld
-                            || (lastLevel < lastLevelOld && lastLevelOld <= 2 && firstIsHundreds))
+                            || (lastLevel < lastLevelOld && lastLevelOld <= 2 && firstIsTeen))
                         {
                             words2numbers.Add(sectionTokens);
                             sectionTokens = [];
@@ -334,19 +334,19 @@ public static class Numberator
                     if (!haveNumbers)
                     {
                         textNumbers.Add(string.Empty);
-                        result.Add(string.Empty);
+                        suffixes.Add(string.Empty);
                         prefixes.Add(token[..(token.Length - unprefixed.Length)]);
                         haveNumbers = true;
                     }
 
-                    sectionTokens.AddRange(numerals.Select(t => t));
+                    sectionTokens.AddRange(numerals);
 
                     // Trailing punctuation of the numeral's last word is kept. Each later word
                     // overwrites it, so only the final suffix of the run survives.
                     var nonNumSuffix = unprefixed[tokenClean.Length..];
                     if (nonNumSuffix.Length > 0)
                     {
-                        result[result.Count - 1] = nonNumSuffix;
+                        suffixes[suffixes.Count - 1] = nonNumSuffix;
                     }
                 }
                 else
@@ -374,15 +374,15 @@ public static class Numberator
         foreach (var tokens in words2numbers)
         {
             // number accumulates the multiplied part, such as thousands or "целых". number2
-            // accumulates the pending small part. minusNum and minusNum2 hold the last level seen
-            // for each, and a new term must be strictly lower.
+            // accumulates the pending small part. numberLevel and number2Level hold the last level
+            // seen for each, and a new term must be strictly lower.
             double number = 0, number2 = 0;
-            var minusNum = 0;
-            var isNumAbsent = false;
+            var numberLevel = 0;
+            var hasNumber = false;
             var numIsFloat = false;
-            var minusNum2 = 0;
-            var isNum2Absent = false;
-            var wasInfer = false;
+            var number2Level = 0;
+            var hasNumber2 = false;
+            var hadConflict = false;
 
             foreach (var n in tokens)
             {
@@ -391,17 +391,17 @@ public static class Numberator
                     continue;
                 }
 
-                var numerString = n.Numeral.Value;
-                var powColvo = n.Numeral.Level;
+                var value = n.Numeral.Value;
+                var level = n.Numeral.Level;
                 var numIsFloatCurrent = n.Numeral.IsFloat;
 
                 if (n.Numeral.IsMultiplier)
                 {
-                    if (!isNumAbsent)
+                    if (!hasNumber)
                     {
-                        if (!isNum2Absent)
+                        if (!hasNumber2)
                         {
-                            number = numerString;
+                            number = value;
                             numIsFloat = numIsFloatCurrent;
                         }
                         else
@@ -409,61 +409,61 @@ public static class Numberator
                             // A multiplier scales what came before it. For "две тысячи": 2 × 1000
                             // = 2000. Rounding to 5 places trims binary noise in fractional
                             // multipliers.
-                            number = double.Round(number2 * numerString, 5);
+                            number = double.Round(number2 * value, 5);
                             numIsFloat |= numIsFloatCurrent;
                         }
 
-                        isNumAbsent = true;
-                        minusNum = powColvo;
-                        isNum2Absent = false;
+                        hasNumber = true;
+                        numberLevel = level;
+                        hasNumber2 = false;
                         number2 = 0;
                         n.IsSignificant = true;
                     }
-                    else if (minusNum > powColvo)
+                    else if (numberLevel > level)
                     {
-                        if (!isNum2Absent)
+                        if (!hasNumber2)
                         {
-                            number += numerString;
+                            number += value;
                             numIsFloat |= numIsFloatCurrent;
                         }
                         else
                         {
                             // The rounding places follow the fraction unit, so "три целых пять
                             // десятых" gives 3 + 5 × 0.1 = 3.5 rather than 3.5000000000000004.
-                            var roundN = numerString >= 0.1 ? 1
-                                : numerString == 0.01 ? 2
-                                : numerString == 0.001 ? 3
-                                : numerString == 0.0001 ? 4 : 5;
-                            number = double.Round(number + number2 * numerString, roundN);
+                            var roundN = value >= 0.1 ? 1
+                                : value == 0.01 ? 2
+                                : value == 0.001 ? 3
+                                : value == 0.0001 ? 4 : 5;
+                            number = double.Round(number + number2 * value, roundN);
                             numIsFloat |= numIsFloatCurrent;
                         }
 
-                        minusNum = powColvo;
-                        isNum2Absent = false;
+                        numberLevel = level;
+                        hasNumber2 = false;
                         number2 = 0;
                         n.IsSignificant = true;
                     }
                     else
                     {
                         // A term that does not descend is contradictory. It is marked with full
-                        // error but still counted, and wasInfer then doubles the section error.
+                        // error but still counted, and hadConflict then doubles the section error.
                         n.Error = 1;
                         n.IsSignificant = true;
-                        wasInfer = true;
+                        hadConflict = true;
                     }
                 }
-                else if (!isNum2Absent)
+                else if (!hasNumber2)
                 {
-                    number2 = numerString;
-                    minusNum2 = powColvo;
-                    isNum2Absent = true;
+                    number2 = value;
+                    number2Level = level;
+                    hasNumber2 = true;
                     numIsFloat = numIsFloatCurrent;
                     n.IsSignificant = true;
                 }
-                else if (minusNum2 > powColvo)
+                else if (number2Level > level)
                 {
-                    number2 += numerString;
-                    minusNum2 = powColvo;
+                    number2 += value;
+                    number2Level = level;
                     numIsFloat |= numIsFloatCurrent;
                     n.IsSignificant = true;
                 }
@@ -471,7 +471,7 @@ public static class Numberator
                 {
                     n.Error = 1;
                     n.IsSignificant = true;
-                    wasInfer = true;
+                    hadConflict = true;
                 }
             }
 
@@ -500,7 +500,7 @@ public static class Numberator
                 }
             }
 
-            if (wasInfer)
+            if (hadConflict)
             {
                 // After any contradiction the mean error is doubled, capped at 1. For example, a
                 // mean of 0.2 becomes 0.4, and any mean of 0.5 or more becomes 1.0.
@@ -509,13 +509,13 @@ public static class Numberator
 
             double resultNum = 0;
             var resultIsFloat = false;
-            if (isNumAbsent)
+            if (hasNumber)
             {
                 resultNum += number;
                 resultIsFloat = numIsFloat;
             }
 
-            if (isNum2Absent)
+            if (hasNumber2)
             {
                 resultNum += number2;
                 resultIsFloat |= numIsFloat;
@@ -526,7 +526,7 @@ public static class Numberator
             parsed.Add(new ParserResult(new PyNum(resultNum, resultIsFloat), totalError));
         }
 
-        return (parsed, textNumbers, result, prefixes);
+        return (parsed, textNumbers, suffixes, prefixes);
     }
 
     private static double ErrorOf(NumericToken token) => token.Error;
