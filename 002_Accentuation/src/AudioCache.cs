@@ -80,7 +80,7 @@ public sealed class AudioCache : global::System.IDisposable
         }
     }
 
-    public long Store(global::Accentuation.AudioSegment2 segment, long? timestamp = null)
+    public long Store(global::Accentuation.AudioSegment segment, long? timestamp = null)
     {
         lock (this.sync)
         {

@@ -10,10 +10,10 @@ namespace Accentuation;
 public static class FileLoader
 {
     /// <summary>Текст файла (UTF-8).</summary>
-    public static string a(string path) => File.ReadAllText(path);
+    public static string ReadAllText(string path) => File.ReadAllText(path);
 
     /// <summary>Байты файла.</summary>
-    public static byte[] A(string path) => File.ReadAllBytes(path);
+    public static byte[] ReadAllBytes(string path) => File.ReadAllBytes(path);
 
     /// <summary>Строки файла (UTF-8), по одной.</summary>
     public static IEnumerable<string> ReadLines(string path) => File.ReadLines(path);

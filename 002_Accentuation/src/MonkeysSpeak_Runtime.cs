@@ -22,7 +22,7 @@ public enum Mode
 /// </summary>
 public interface IDataSource : IDisposable
 {
-    int Count { get; }
+    int SampleRate { get; }
 
     IReadOnlyList<string> AvailableVoices { get; }
 

@@ -85,7 +85,7 @@ namespace Accentuation
                 for (int j = 0; j < length; j++)
                 {
                     double dt = time - (start + j);
-                    kernel[j] = WindowSinc(2 * dt * passband) * HannWindow(dt / width);
+                    kernel[j] = WindowSinc(2 * dt * passband) * BlackmanHarrisWindow(dt / width);
                     tot += kernel[j];
                 }
 
@@ -112,7 +112,7 @@ namespace Accentuation
             return Math.Sin(piX) / piX;
         }
 
-        private static double HannWindow(double x)
+        private static double BlackmanHarrisWindow(double x)
         {
             // Zero outside the filter width, so taps at the edges contribute nothing.
             if (Math.Abs(x) >= 1.0)

@@ -14,7 +14,7 @@ public static class SilenceDetector
         }
         // 25 ms frames: 16,000 Hz gives 400 samples. Samples past the last whole frame are
         // ignored.
-        int frameSize = global::System.Math.Max(1, sampleRate / 40);
+        int frameSize = Math.Max(1, sampleRate / 40);
         int frameCount = samples.Length / frameSize;
         if (frameCount == 0)
         {
@@ -29,10 +29,10 @@ public static class SilenceDetector
             int offset = i * frameSize;
             for (int j = 0; j < frameSize; j++)
             {
-                sum += (double)samples[offset + j] * (double)samples[offset + j];
+                sum += (double)samples[offset + j] * samples[offset + j];
             }
-            float level = (levels[i] = (float)global::System.Math.Sqrt(sum / (double)frameSize));
-            peak = global::System.Math.Max(peak, level);
+            levels[i] = (float)Math.Sqrt(sum / frameSize);
+            peak = Math.Max(peak, levels[i]);
         }
         float threshold = peak * 0.01f;
         int last = frameCount - 1;
@@ -43,7 +43,7 @@ public static class SilenceDetector
         if (last >= 0)
         {
             // Example: 100 frames, last loud at index 59, gives 0.6.
-            return ((float)last + 1f) / (float)frameCount;
+            return (last + 1f) / frameCount;
         }
         return 0f;
     }

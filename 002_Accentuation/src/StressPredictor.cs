@@ -52,10 +52,7 @@ public sealed class StressPredictor : IDataSource, IDisposable
 
     private readonly long warmupMilliseconds;
 
-    /// <summary>
-    /// Count returns the sample rate, not a number of items.
-    /// </summary>
-    public int Count => sampleRate;
+    public int SampleRate => sampleRate;
 
     public IReadOnlyList<string> AvailableVoices => symbols;
 
@@ -73,7 +70,7 @@ public sealed class StressPredictor : IDataSource, IDisposable
 
     private static Dictionary<string, int> ReadSpeakerIds(string path)
     {
-        using JsonDocument document = JsonDocument.Parse(FileLoader.a(path));
+        using JsonDocument document = JsonDocument.Parse(FileLoader.ReadAllText(path));
         Dictionary<string, int> result = new Dictionary<string, int>(StringComparer.Ordinal);
         foreach (JsonElement element in document.RootElement.GetProperty(Localization.StringTable.GetString620()).EnumerateArray())
         {
@@ -97,17 +94,16 @@ public sealed class StressPredictor : IDataSource, IDisposable
         string modelPath = Path.Combine(directory, Localization.StringTable.GetString625());
         string speakersPath = Path.Combine(directory, Localization.StringTable.GetString619());
         string symbolsPath = Path.Combine(directory, Localization.StringTable.GetString626());
-        string[] array = new string[3] { modelPath, speakersPath, symbolsPath };
-        foreach (string text in array)
+        foreach (string path in new[] { modelPath, speakersPath, symbolsPath })
         {
-            if (!File.Exists(text))
+            if (!File.Exists(path))
             {
-                throw new FileNotFoundException(Localization.StringTable.GetString627() + text + Localization.StringTable.GetString628(), text);
+                throw new FileNotFoundException(Localization.StringTable.GetString627() + path + Localization.StringTable.GetString628(), path);
             }
         }
 
         // Duplicate names keep the last id in the file, matching ReadSpeakerIds.
-        using (JsonDocument jsonDocument = JsonDocument.Parse(FileLoader.a(speakersPath)))
+        using (JsonDocument jsonDocument = JsonDocument.Parse(FileLoader.ReadAllText(speakersPath)))
         {
             foreach (JsonElement item in jsonDocument.RootElement.GetProperty(Localization.StringTable.GetString620()).EnumerateArray())
             {
@@ -123,20 +119,19 @@ public sealed class StressPredictor : IDataSource, IDisposable
         Stopwatch stopwatch = Stopwatch.StartNew();
         // Only model loading is timed; parsing the JSON files above is excluded from
         // LoadMilliseconds.
-        module = new ScriptModule(FileLoader.A(modelPath));
+        module = new ScriptModule(FileLoader.ReadAllBytes(modelPath));
         loadMilliseconds = stopwatch.ElapsedMilliseconds;
         // Warm-up runs only when the default speaker exists; otherwise WarmupMilliseconds stays 0.
         if (speakerIds.TryGetValue(speaker, out var value))
         {
             WordEntry entry = new WordEntry(speaker, value);
-            Stopwatch stopwatch2 = Stopwatch.StartNew();
-            string[] array2 = WarmupTexts;
-            foreach (string warmupText in array2)
+            Stopwatch warmupStopwatch = Stopwatch.StartNew();
+            foreach (string warmupText in WarmupTexts)
             {
                 Compute(warmupText, entry, 1f);
             }
 
-            warmupMilliseconds = stopwatch2.ElapsedMilliseconds;
+            warmupMilliseconds = warmupStopwatch.ElapsedMilliseconds;
         }
     }
 
@@ -166,14 +161,12 @@ public sealed class StressPredictor : IDataSource, IDisposable
             throw new ArgumentException(Localization.StringTable.GetString630(), Localization.StringTable.GetString631());
         }
 
-        (long[], int) tuple = encoder.Encode(text);
-        long[] item = tuple.Item1;
-        int item2 = tuple.Item2;
-        using Tensor inputIds = torch.tensor(item).reshape(1L, item2);
+        var (ids, length) = encoder.Encode(text);
+        using Tensor inputIds = torch.tensor(ids).reshape(1L, length);
         using Tensor speakerTensor = torch.tensor(new long[1] { entry.Index });
-        using Tensor rateTensor = torch.tensor(new long[1] { Count });
-        using Tensor scaleTensor = torch.tensor(Enumerable.Repeat(scale, item2).ToArray()).reshape(1L, item2);
-        using Tensor maskTensor = torch.ones(1L, item2);
+        using Tensor rateTensor = torch.tensor(new long[1] { SampleRate });
+        using Tensor scaleTensor = torch.tensor(Enumerable.Repeat(scale, length).ToArray()).reshape(1L, length);
+        using Tensor maskTensor = torch.ones(1L, length);
         using Tensor tensor = module.Forward(inputIds, speakerTensor, rateTensor, scaleTensor, maskTensor);
         // The samples are copied into a managed array before the tensor is disposed at the end of
         // the method.
@@ -222,25 +215,25 @@ public sealed class SymbolEncoder
 
     public static SymbolEncoder Load(string symbolsPath, string speakersPath)
     {
-        using JsonDocument jsonDocument = JsonDocument.Parse(FileLoader.a(symbolsPath));
-        JsonElement jsonElement = jsonDocument.RootElement.GetProperty(Localization.StringTable.GetString0());
+        using JsonDocument symbolsDocument = JsonDocument.Parse(FileLoader.ReadAllText(symbolsPath));
+        JsonElement symbolList = symbolsDocument.RootElement.GetProperty(Localization.StringTable.GetString0());
         // The first three symbols from the file are skipped and never pass Filter; '^' and '/' are
         // then always allowed even if the file omits them, since Normalize and the model input
         // depend on them.
-        HashSet<char> hashSet = new HashSet<char>(((jsonElement.ValueKind == JsonValueKind.String) ? jsonElement.GetString().ToCharArray() : jsonElement.EnumerateArray().Select((JsonElement element) => element.GetString()[0]).ToArray()).Skip(3));
-        hashSet.Add('^');
-        hashSet.Add('/');
-        Dictionary<char, int> dictionary = new Dictionary<char, int>();
-        JsonElement jsonElement2 = jsonDocument.RootElement.GetProperty(Localization.StringTable.GetString1());
-        foreach (JsonProperty item in jsonElement2.EnumerateObject())
+        HashSet<char> allowed = new HashSet<char>(((symbolList.ValueKind == JsonValueKind.String) ? symbolList.GetString().ToCharArray() : symbolList.EnumerateArray().Select((JsonElement element) => element.GetString()[0]).ToArray()).Skip(3));
+        allowed.Add('^');
+        allowed.Add('/');
+        Dictionary<char, int> ids = new Dictionary<char, int>();
+        JsonElement idMap = symbolsDocument.RootElement.GetProperty(Localization.StringTable.GetString1());
+        foreach (JsonProperty item in idMap.EnumerateObject())
         {
-            dictionary[item.Name[0]] = item.Value.GetInt32();
+            ids[item.Name[0]] = item.Value.GetInt32();
         }
 
-        using (JsonDocument jsonDocument2 = JsonDocument.Parse(FileLoader.a(speakersPath)))
+        using (JsonDocument speakersDocument = JsonDocument.Parse(FileLoader.ReadAllText(speakersPath)))
         {
-            JsonElement rootElement = jsonDocument2.RootElement;
-            return new SymbolEncoder(hashSet, dictionary, rootElement.GetProperty(Localization.StringTable.GetString2()).GetString()[0], rootElement.GetProperty(Localization.StringTable.GetString3()).GetString()[0]);
+            JsonElement rootElement = speakersDocument.RootElement;
+            return new SymbolEncoder(allowed, ids, rootElement.GetProperty(Localization.StringTable.GetString2()).GetString()[0], rootElement.GetProperty(Localization.StringTable.GetString3()).GetString()[0]);
         }
     }
 
@@ -251,8 +244,8 @@ public sealed class SymbolEncoder
         string text = Normalize(Filter(input));
         // Two extra slots hold the start and end ids, so a filtered text of length 5 yields an
         // array of 7 ids.
-        long[] array = new long[text.Length + 2];
-        array[0] = symbolIds[startSymbol];
+        long[] ids = new long[text.Length + 2];
+        ids[0] = symbolIds[startSymbol];
         for (int i = 0; i < text.Length; i++)
         {
             // Filtering checks the allowed set, not the id map, so an allowed symbol without an id
@@ -262,11 +255,11 @@ public sealed class SymbolEncoder
                 throw new ArgumentException(Localization.StringTable.GetString4() + text[i] + Localization.StringTable.GetString5());
             }
 
-            array[i + 1] = value;
+            ids[i + 1] = value;
         }
 
-        array[^1] = symbolIds[endSymbol];
-        return (array, array.Length);
+        ids[^1] = symbolIds[endSymbol];
+        return (ids, ids.Length);
     }
 
     private string Filter(string input)
@@ -278,10 +271,10 @@ public sealed class SymbolEncoder
             char c = text[i];
             // Two dash variants are folded into ones the symbol set can contain before the allowed
             // check; any other character not in the set is silently dropped.
-            char c2 = ((c != '‑') ? ((c != '—') ? c : '–') : '-');
-            if (allowedSymbols.Contains(c2))
+            char folded = ((c != '‑') ? ((c != '—') ? c : '–') : '-');
+            if (allowedSymbols.Contains(folded))
             {
-                stringBuilder.Append(c2);
+                stringBuilder.Append(folded);
             }
         }
 
@@ -369,12 +362,12 @@ public sealed class ScriptModule : IDisposable
 
     private static object ResolveLoadArgument()
     {
-        Type typeFromHandle = typeof(torch);
+        Type torchType = typeof(torch);
         // A property is tried first, then a field of the same name, so either form works.
-        object obj = typeFromHandle.GetProperty(Localization.StringTable.GetString17(), System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.GetValue(null);
+        object obj = torchType.GetProperty(Localization.StringTable.GetString17(), System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.GetValue(null);
         if (obj == null)
         {
-            obj = typeFromHandle.GetField(Localization.StringTable.GetString17(), System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.GetValue(null);
+            obj = torchType.GetField(Localization.StringTable.GetString17(), System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.GetValue(null);
             if (obj == null)
             {
                 throw new NotSupportedException(Localization.StringTable.GetString18());

@@ -85,18 +85,18 @@ public sealed class YoRestorer : IDisposable
             else
             {
                 // Model-based accentuation.
-                int accError    = accIdx[wi];
+                int accClass    = accIdx[wi];
                 // A threshold of 1 can never be exceeded by a softmax probability, so passing
                 // false for doAccent disables the prediction without a separate branch.
-                bool accPredict = accProbs[wi][accError] > (doAccent ? 0.5f : 1f) && !hasMarker;
-                int stressError  = stressIdx[wi];
-                bool stressPredict = stressProbs[wi][stressError] > (doYo ? 0.5f : 1f);
+                bool accPredict = accProbs[wi][accClass] > (doAccent ? 0.5f : 1f) && !hasMarker;
+                int stressClass  = stressIdx[wi];
+                bool stressPredict = stressProbs[wi][stressClass] > (doYo ? 0.5f : 1f);
 
                 // With an existing marker, the vowels before each marker give the ordinal of the
                 // stressed vowel, which the marker stands in front of.
                 int vowelsBefore = 0;
-                List<int> pluses = hasMarker ? lower.Split(_data.YoMarker)[..^1].Select(s => vowelsBefore += CountVowels(s)).ToList() : [accError];
-                var (pluses2, whereTo, nOcc, firstOcc) = FindPluses(lower, pluses, [stressError]);
+                List<int> pluses = hasMarker ? lower.Split(_data.YoMarker)[..^1].Select(s => vowelsBefore += CountVowels(s)).ToList() : [accClass];
+                var (pluses2, whereTo, nOcc, firstOcc) = FindPluses(lower, pluses, [stressClass]);
 
                 // A word with no vowels gets neither ё nor a marker.
                 if (nOcc == 0) { accented.Add(word); continue; }
