@@ -1,23 +1,27 @@
+using System.Text;
+using Localization;
+using Microsoft.Data.Sqlite;
+
 namespace Accentuation;
 
 /// <summary>
 /// Keeps entry rows in SQLite and audio as WAV files in BlobDirectory. Every use of the connection
 /// runs under sync, so one instance can be shared across threads.
 /// </summary>
-public sealed class AudioCache : global::System.IDisposable
+public sealed class AudioCache : IDisposable
 {
-    private readonly global::Microsoft.Data.Sqlite.SqliteConnection connection;
-    private readonly global::System.TimeSpan maxAge;
-    private readonly global::System.TimeSpan idleLimit;
+    private readonly SqliteConnection connection;
+    private readonly TimeSpan maxAge;
+    private readonly TimeSpan idleLimit;
     private long maxBytes;
 
     public string DbPath { get; }
 
     public string BlobDirectory { get; }
 
-    public global::System.TimeSpan MaxAge => this.maxAge;
+    public TimeSpan MaxAge => this.maxAge;
 
-    public global::System.TimeSpan IdleLimit => this.idleLimit;
+    public TimeSpan IdleLimit => this.idleLimit;
 
     /// <summary>
     /// Read and written with Interlocked so Trim sees a change made on another thread without a
@@ -25,8 +29,8 @@ public sealed class AudioCache : global::System.IDisposable
     /// </summary>
     public long MaxBytes
     {
-        get => global::System.Threading.Interlocked.Read(in this.maxBytes);
-        set => global::System.Threading.Interlocked.Exchange(ref this.maxBytes, global::System.Math.Max(0L, value));
+        get => Interlocked.Read(in this.maxBytes);
+        set => Interlocked.Exchange(ref this.maxBytes, Math.Max(0L, value));
     }
 
     private readonly object sync = new object();
@@ -35,56 +39,56 @@ public sealed class AudioCache : global::System.IDisposable
     /// Defaults are 30 days maximum age, 14 days idle limit and 2,147,483,648 bytes of files. Both
     /// directories exist before the database is opened.
     /// </summary>
-    public AudioCache(string directory, global::System.TimeSpan? maxAge = null, global::System.TimeSpan? idleLimit = null, long maxBytes = 2147483648L)
+    public AudioCache(string directory, TimeSpan? maxAge = null, TimeSpan? idleLimit = null, long maxBytes = 2147483648L)
     {
-        this.DbPath = global::System.IO.Path.Combine(directory, global::Localization.StringTable.GetString561());
-        this.BlobDirectory = global::System.IO.Path.Combine(directory, global::Localization.StringTable.GetString562(), global::Localization.StringTable.GetString563());
-        global::Microsoft.Data.Sqlite.SqliteConnectionStringBuilder connectionStringBuilder;
-        this.maxAge = maxAge ?? global::System.TimeSpan.FromDays(30.0);
-        this.idleLimit = idleLimit ?? global::System.TimeSpan.FromDays(14.0);
+        this.DbPath = Path.Combine(directory, StringTable.GetString561());
+        this.BlobDirectory = Path.Combine(directory, StringTable.GetString562(), StringTable.GetString563());
+        SqliteConnectionStringBuilder connectionStringBuilder;
+        this.maxAge = maxAge ?? TimeSpan.FromDays(30.0);
+        this.idleLimit = idleLimit ?? TimeSpan.FromDays(14.0);
         this.maxBytes = maxBytes;
-        global::System.IO.Directory.CreateDirectory(directory);
-        global::System.IO.Directory.CreateDirectory(this.BlobDirectory);
-        connectionStringBuilder = new global::Microsoft.Data.Sqlite.SqliteConnectionStringBuilder
+        Directory.CreateDirectory(directory);
+        Directory.CreateDirectory(this.BlobDirectory);
+        connectionStringBuilder = new SqliteConnectionStringBuilder
         {
             DataSource = this.DbPath,
-            Mode = global::Microsoft.Data.Sqlite.SqliteOpenMode.ReadWriteCreate
+            Mode = SqliteOpenMode.ReadWriteCreate
         };
-        this.connection = new global::Microsoft.Data.Sqlite.SqliteConnection(connectionStringBuilder.ToString());
+        this.connection = new SqliteConnection(connectionStringBuilder.ToString());
         this.connection.Open();
         // These run on every construction, on the open connection, before Migrate.
-        this.Execute(global::Localization.StringTable.GetString564());
-        this.Execute(global::Localization.StringTable.GetString565());
+        this.Execute(StringTable.GetString564());
+        this.Execute(StringTable.GetString565());
         this.Migrate();
     }
 
     private void Migrate()
     {
-        this.Execute(global::Localization.StringTable.GetString566());
+        this.Execute(StringTable.GetString566());
     }
 
     private void Execute(string sql)
     {
-        using global::Microsoft.Data.Sqlite.SqliteCommand command = this.connection.CreateCommand();
+        using SqliteCommand command = this.connection.CreateCommand();
         command.CommandText = sql;
         command.ExecuteNonQuery();
     }
 
-    public long Store(global::Accentuation.Holding holding, long? timestamp = null)
+    public long Store(Holding holding, long? timestamp = null)
     {
         lock (this.sync)
         {
             // Holdings write no audio file. Their blob name is the same value a segment without
             // samples gets.
-            return this.Insert(global::Accentuation.Mode.Standard, timestamp ?? Now(), holding.Title, holding.Code, holding.Amount, holding.Count, holding.Total, holding.Total, holding.Limit, holding.Ratio, 0, 0, global::Localization.StringTable.GetString22(), holding.Note, holding.IsEnabled);
+            return this.Insert(Mode.Standard, timestamp ?? Now(), holding.Title, holding.Code, holding.Amount, holding.Count, holding.Total, holding.Total, holding.Limit, holding.Ratio, 0, 0, StringTable.GetString22(), holding.Note, holding.IsEnabled);
         }
     }
 
-    public long Store(global::Accentuation.AudioSegment segment, long? timestamp = null)
+    public long Store(AudioSegment segment, long? timestamp = null)
     {
         lock (this.sync)
         {
-            string blobName = global::Localization.StringTable.GetString22();
+            string blobName = StringTable.GetString22();
             byte[]? pcm = segment.Pcm16;
             // A file is written only when there are samples and a positive sample rate. Otherwise
             // the row keeps the placeholder blob name and no file exists for it.
@@ -92,9 +96,9 @@ public sealed class AudioCache : global::System.IDisposable
             {
                 // The UTC time plus the first 8 characters of a new GUID keep names apart when two
                 // clips are stored in the same instant.
-                blobName = $"{(global::Localization.StringTable.GetString567())}{(global::System.DateTime.UtcNow.ToString(global::Localization.StringTable.GetString568()))}{(global::Localization.StringTable.GetString569())}{(global::System.Guid.NewGuid().ToString(global::Localization.StringTable.GetString570()).Substring(0, 8))}{(global::Localization.StringTable.GetString571())}";
-                byte[] header = global::Accentuation.WavWriter.WriteWavHeader(segment.SampleRate, pcm.Length, false);
-                using global::System.IO.FileStream fileStream = global::System.IO.File.Create(global::System.IO.Path.Combine(this.BlobDirectory, blobName));
+                blobName = $"{(StringTable.GetString567())}{(DateTime.UtcNow.ToString(StringTable.GetString568()))}{(StringTable.GetString569())}{(Guid.NewGuid().ToString(StringTable.GetString570()).Substring(0, 8))}{(StringTable.GetString571())}";
+                byte[] header = WavWriter.WriteWavHeader(segment.SampleRate, pcm.Length, false);
+                using FileStream fileStream = File.Create(Path.Combine(this.BlobDirectory, blobName));
                 fileStream.Write(header);
                 fileStream.Write(pcm);
             }
@@ -102,7 +106,7 @@ public sealed class AudioCache : global::System.IDisposable
             // written is removed so no unreferenced file is left, and the exception is rethrown.
             try
             {
-                return this.Insert(global::Accentuation.Mode.Alternate, timestamp ?? Now(), segment.Name, global::Localization.StringTable.GetString22(), 0.0, segment.SampleRate, segment.Channels, segment.BitsPerSample, segment.FrameCount, segment.Duration, segment.StartOffset, segment.EndOffset, blobName, segment.Format, false);
+                return this.Insert(Mode.Alternate, timestamp ?? Now(), segment.Name, StringTable.GetString22(), 0.0, segment.SampleRate, segment.Channels, segment.BitsPerSample, segment.FrameCount, segment.Duration, segment.StartOffset, segment.EndOffset, blobName, segment.Format, false);
             }
             catch
             {
@@ -115,86 +119,86 @@ public sealed class AudioCache : global::System.IDisposable
     /// <summary>
     /// Callers must already hold sync.
     /// </summary>
-    private long Insert(global::Accentuation.Mode mode, long timestamp, string text, string code, double amount, int sampleRate, int channels, int bitsPerSample, int frameCount, double duration, int startOffset, int endOffset, string blobName, string format, bool favorite)
+    private long Insert(Mode mode, long timestamp, string text, string code, double amount, int sampleRate, int channels, int bitsPerSample, int frameCount, double duration, int startOffset, int endOffset, string blobName, string format, bool favorite)
     {
-        using global::Microsoft.Data.Sqlite.SqliteCommand command = this.connection.CreateCommand();
-        command.CommandText = global::Localization.StringTable.GetString572();
-        command.Parameters.AddWithValue(global::Localization.StringTable.GetString573(), (mode == global::Accentuation.Mode.Standard) ? global::Localization.StringTable.GetString575() : global::Localization.StringTable.GetString574());
-        command.Parameters.AddWithValue(global::Localization.StringTable.GetString576(), timestamp);
-        command.Parameters.AddWithValue(global::Localization.StringTable.GetString577(), text);
+        using SqliteCommand command = this.connection.CreateCommand();
+        command.CommandText = StringTable.GetString572();
+        command.Parameters.AddWithValue(StringTable.GetString573(), (mode == Mode.Standard) ? StringTable.GetString575() : StringTable.GetString574());
+        command.Parameters.AddWithValue(StringTable.GetString576(), timestamp);
+        command.Parameters.AddWithValue(StringTable.GetString577(), text);
         // A lowercased copy is stored so List can compare it with a lowercased search term.
-        command.Parameters.AddWithValue(global::Localization.StringTable.GetString578(), text.ToLowerInvariant());
-        command.Parameters.AddWithValue(global::Localization.StringTable.GetString579(), code);
-        command.Parameters.AddWithValue(global::Localization.StringTable.GetString580(), amount);
-        command.Parameters.AddWithValue(global::Localization.StringTable.GetString581(), sampleRate);
-        command.Parameters.AddWithValue(global::Localization.StringTable.GetString582(), channels);
-        command.Parameters.AddWithValue(global::Localization.StringTable.GetString583(), bitsPerSample);
-        command.Parameters.AddWithValue(global::Localization.StringTable.GetString584(), frameCount);
-        command.Parameters.AddWithValue(global::Localization.StringTable.GetString585(), duration);
-        command.Parameters.AddWithValue(global::Localization.StringTable.GetString586(), startOffset);
-        command.Parameters.AddWithValue(global::Localization.StringTable.GetString587(), endOffset);
-        command.Parameters.AddWithValue(global::Localization.StringTable.GetString588(), blobName);
-        command.Parameters.AddWithValue(global::Localization.StringTable.GetString589(), format);
-        command.Parameters.AddWithValue(global::Localization.StringTable.GetString590(), favorite ? 1 : 0);
+        command.Parameters.AddWithValue(StringTable.GetString578(), text.ToLowerInvariant());
+        command.Parameters.AddWithValue(StringTable.GetString579(), code);
+        command.Parameters.AddWithValue(StringTable.GetString580(), amount);
+        command.Parameters.AddWithValue(StringTable.GetString581(), sampleRate);
+        command.Parameters.AddWithValue(StringTable.GetString582(), channels);
+        command.Parameters.AddWithValue(StringTable.GetString583(), bitsPerSample);
+        command.Parameters.AddWithValue(StringTable.GetString584(), frameCount);
+        command.Parameters.AddWithValue(StringTable.GetString585(), duration);
+        command.Parameters.AddWithValue(StringTable.GetString586(), startOffset);
+        command.Parameters.AddWithValue(StringTable.GetString587(), endOffset);
+        command.Parameters.AddWithValue(StringTable.GetString588(), blobName);
+        command.Parameters.AddWithValue(StringTable.GetString589(), format);
+        command.Parameters.AddWithValue(StringTable.GetString590(), favorite ? 1 : 0);
         // Store returns this scalar as the entry's id.
-        return global::System.Convert.ToInt64(command.ExecuteScalar());
+        return Convert.ToInt64(command.ExecuteScalar());
     }
 
     /// <summary>
     /// The query text is built outside the lock. Each optional filter adds its clause here and its
     /// parameter below, so the two must stay in step. Times are Unix milliseconds.
     /// </summary>
-    public global::System.Collections.Generic.IReadOnlyList<global::Accentuation.Snapshot> List(global::Accentuation.Mode? mode = null, string? search = null, int limit = 200, long? since = null, long? until = null)
+    public IReadOnlyList<Snapshot> List(Mode? mode = null, string? search = null, int limit = 200, long? since = null, long? until = null)
     {
-        global::System.Text.StringBuilder stringBuilder = new global::System.Text.StringBuilder(global::Localization.StringTable.GetString591());
+        StringBuilder stringBuilder = new StringBuilder(StringTable.GetString591());
         if (mode.HasValue)
         {
-            stringBuilder.Append(global::Localization.StringTable.GetString592());
+            stringBuilder.Append(StringTable.GetString592());
         }
-        if (!global::System.String.IsNullOrWhiteSpace(search))
+        if (!string.IsNullOrWhiteSpace(search))
         {
-            stringBuilder.Append(global::Localization.StringTable.GetString593());
+            stringBuilder.Append(StringTable.GetString593());
         }
         if (since.HasValue)
         {
-            stringBuilder.Append(global::Localization.StringTable.GetString594());
+            stringBuilder.Append(StringTable.GetString594());
         }
         if (until.HasValue)
         {
-            stringBuilder.Append(global::Localization.StringTable.GetString595());
+            stringBuilder.Append(StringTable.GetString595());
         }
-        stringBuilder.Append(global::Localization.StringTable.GetString596());
+        stringBuilder.Append(StringTable.GetString596());
         lock (this.sync)
         {
-            using global::Microsoft.Data.Sqlite.SqliteCommand command = this.connection.CreateCommand();
+            using SqliteCommand command = this.connection.CreateCommand();
             command.CommandText = stringBuilder.ToString();
             if (mode.HasValue)
             {
-                command.Parameters.AddWithValue(global::Localization.StringTable.GetString573(), (mode == global::Accentuation.Mode.Standard) ? global::Localization.StringTable.GetString575() : global::Localization.StringTable.GetString574());
+                command.Parameters.AddWithValue(StringTable.GetString573(), (mode == Mode.Standard) ? StringTable.GetString575() : StringTable.GetString574());
             }
-            if (!global::System.String.IsNullOrWhiteSpace(search))
+            if (!string.IsNullOrWhiteSpace(search))
             {
                 // The term is trimmed, lowercased and escaped, then wrapped on both sides with the
                 // token that EscapeLike escapes inside the term.
-                command.Parameters.AddWithValue(global::Localization.StringTable.GetString597(), global::Localization.StringTable.GetString598() + EscapeLike(search.Trim().ToLowerInvariant()) + global::Localization.StringTable.GetString598());
+                command.Parameters.AddWithValue(StringTable.GetString597(), StringTable.GetString598() + EscapeLike(search.Trim().ToLowerInvariant()) + StringTable.GetString598());
             }
             if (since.HasValue)
             {
-                command.Parameters.AddWithValue(global::Localization.StringTable.GetString599(), since.Value);
+                command.Parameters.AddWithValue(StringTable.GetString599(), since.Value);
             }
             if (until.HasValue)
             {
-                command.Parameters.AddWithValue(global::Localization.StringTable.GetString600(), until.Value);
+                command.Parameters.AddWithValue(StringTable.GetString600(), until.Value);
             }
             // Limit is forced into 1..5000: 0 becomes 1, 10000 becomes 5000.
-            command.Parameters.AddWithValue(global::Localization.StringTable.GetString601(), global::System.Math.Clamp(limit, 1, 5000));
-            using global::Microsoft.Data.Sqlite.SqliteDataReader reader = command.ExecuteReader();
-            global::System.Collections.Generic.List<global::Accentuation.Snapshot> list = new global::System.Collections.Generic.List<global::Accentuation.Snapshot>();
+            command.Parameters.AddWithValue(StringTable.GetString601(), Math.Clamp(limit, 1, 5000));
+            using SqliteDataReader reader = command.ExecuteReader();
+            List<Snapshot> list = new List<Snapshot>();
             while (reader.Read())
             {
                 // Columns are read by position 0 to 15 and must match the select list order. Any
                 // mode value other than the Standard token is read as Alternate.
-                list.Add(new global::Accentuation.Snapshot(reader.GetInt64(0), (reader.GetString(1) == global::Localization.StringTable.GetString575()) ? global::Accentuation.Mode.Standard : global::Accentuation.Mode.Alternate, reader.GetInt64(2), reader.GetString(3), reader.GetString(4), reader.GetDouble(5), reader.GetInt32(6), reader.GetInt32(7), reader.GetInt32(8), reader.GetInt32(9), reader.GetDouble(10), reader.GetInt32(11), reader.GetInt32(12), reader.GetString(13), reader.GetString(14), reader.GetInt32(15) != 0));
+                list.Add(new Snapshot(reader.GetInt64(0), (reader.GetString(1) == StringTable.GetString575()) ? Mode.Standard : Mode.Alternate, reader.GetInt64(2), reader.GetString(3), reader.GetString(4), reader.GetDouble(5), reader.GetInt32(6), reader.GetInt32(7), reader.GetInt32(8), reader.GetInt32(9), reader.GetDouble(10), reader.GetInt32(11), reader.GetInt32(12), reader.GetString(13), reader.GetString(14), reader.GetInt32(15) != 0));
             }
             return list;
         }
@@ -208,11 +212,11 @@ public sealed class AudioCache : global::System.IDisposable
     {
         lock (this.sync)
         {
-            using global::Microsoft.Data.Sqlite.SqliteCommand command = this.connection.CreateCommand();
-            command.CommandText = global::Localization.StringTable.GetString602();
-            command.Parameters.AddWithValue(global::Localization.StringTable.GetString603(), id);
+            using SqliteCommand command = this.connection.CreateCommand();
+            command.CommandText = StringTable.GetString602();
+            command.Parameters.AddWithValue(StringTable.GetString603(), id);
             string? blobName = command.ExecuteScalar() as string;
-            return (blobName != null && blobName.Length > 0 && global::System.IO.File.Exists(global::System.IO.Path.Combine(this.BlobDirectory, blobName))) ? global::System.IO.Path.Combine(this.BlobDirectory, blobName) : null;
+            return (blobName != null && blobName.Length > 0 && File.Exists(Path.Combine(this.BlobDirectory, blobName))) ? Path.Combine(this.BlobDirectory, blobName) : null;
         }
     }
 
@@ -221,10 +225,10 @@ public sealed class AudioCache : global::System.IDisposable
         lock (this.sync)
         {
             // Rows go first, then every matching file in BlobDirectory, whether referenced or not.
-            this.Execute(global::Localization.StringTable.GetString604());
-            foreach (string file in global::System.IO.Directory.EnumerateFiles(this.BlobDirectory, global::Localization.StringTable.GetString605()))
+            this.Execute(StringTable.GetString604());
+            foreach (string file in Directory.EnumerateFiles(this.BlobDirectory, StringTable.GetString605()))
             {
-                this.DeleteBlob(global::System.IO.Path.GetFileName(file));
+                this.DeleteBlob(Path.GetFileName(file));
             }
         }
     }
@@ -247,12 +251,12 @@ public sealed class AudioCache : global::System.IDisposable
         {
             // Ids are gathered first so the reader is closed before the delete commands run on the
             // same connection.
-            global::System.Collections.Generic.List<(long, string)> expired = new global::System.Collections.Generic.List<(long, string)>();
-            using (global::Microsoft.Data.Sqlite.SqliteCommand command = this.connection.CreateCommand())
+            List<(long, string)> expired = new List<(long, string)>();
+            using (SqliteCommand command = this.connection.CreateCommand())
             {
-                command.CommandText = global::Localization.StringTable.GetString606();
-                command.Parameters.AddWithValue(global::Localization.StringTable.GetString607(), expiryCutoff);
-                using global::Microsoft.Data.Sqlite.SqliteDataReader reader = command.ExecuteReader();
+                command.CommandText = StringTable.GetString606();
+                command.Parameters.AddWithValue(StringTable.GetString607(), expiryCutoff);
+                using SqliteDataReader reader = command.ExecuteReader();
                 while (reader.Read())
                 {
                     expired.Add((reader.GetInt64(0), reader.GetString(1)));
@@ -260,10 +264,10 @@ public sealed class AudioCache : global::System.IDisposable
             }
             foreach (var (id, blobName) in expired)
             {
-                using (global::Microsoft.Data.Sqlite.SqliteCommand command = this.connection.CreateCommand())
+                using (SqliteCommand command = this.connection.CreateCommand())
                 {
-                    command.CommandText = global::Localization.StringTable.GetString608();
-                    command.Parameters.AddWithValue(global::Localization.StringTable.GetString603(), id);
+                    command.CommandText = StringTable.GetString608();
+                    command.Parameters.AddWithValue(StringTable.GetString603(), id);
                     // Only this pass adds to entriesDeleted. The file goes after its row, and a
                     // missing file is not counted.
                     entriesDeleted += command.ExecuteNonQuery();
@@ -274,12 +278,12 @@ public sealed class AudioCache : global::System.IDisposable
                     }
                 }
             }
-            global::System.Collections.Generic.List<(long, string)> idle = new global::System.Collections.Generic.List<(long, string)>();
-            using (global::Microsoft.Data.Sqlite.SqliteCommand command = this.connection.CreateCommand())
+            List<(long, string)> idle = new List<(long, string)>();
+            using (SqliteCommand command = this.connection.CreateCommand())
             {
-                command.CommandText = global::Localization.StringTable.GetString609();
-                command.Parameters.AddWithValue(global::Localization.StringTable.GetString607(), idleCutoff);
-                using global::Microsoft.Data.Sqlite.SqliteDataReader reader = command.ExecuteReader();
+                command.CommandText = StringTable.GetString609();
+                command.Parameters.AddWithValue(StringTable.GetString607(), idleCutoff);
+                using SqliteDataReader reader = command.ExecuteReader();
                 while (reader.Read())
                 {
                     idle.Add((reader.GetInt64(0), reader.GetString(1)));
@@ -292,22 +296,22 @@ public sealed class AudioCache : global::System.IDisposable
                     filesDeleted++;
                     bytesFreed += size;
                 }
-                using global::Microsoft.Data.Sqlite.SqliteCommand command = this.connection.CreateCommand();
+                using SqliteCommand command = this.connection.CreateCommand();
                 // The idle and size passes use a different statement from the expiry pass, and
                 // their affected rows are not counted.
-                command.CommandText = global::Localization.StringTable.GetString610();
-                command.Parameters.AddWithValue(global::Localization.StringTable.GetString603(), id);
+                command.CommandText = StringTable.GetString610();
+                command.Parameters.AddWithValue(StringTable.GetString603(), id);
                 command.ExecuteNonQuery();
             }
             // Size comes from the files on disk, not from the rows.
             long totalBytes = this.BlobBytes();
             if (totalBytes > this.MaxBytes)
             {
-                global::System.Collections.Generic.List<(long, string)> oldest = new global::System.Collections.Generic.List<(long, string)>();
-                using (global::Microsoft.Data.Sqlite.SqliteCommand command = this.connection.CreateCommand())
+                List<(long, string)> oldest = new List<(long, string)>();
+                using (SqliteCommand command = this.connection.CreateCommand())
                 {
-                    command.CommandText = global::Localization.StringTable.GetString611();
-                    using global::Microsoft.Data.Sqlite.SqliteDataReader reader = command.ExecuteReader();
+                    command.CommandText = StringTable.GetString611();
+                    using SqliteDataReader reader = command.ExecuteReader();
                     while (reader.Read())
                     {
                         oldest.Add((reader.GetInt64(0), reader.GetString(1)));
@@ -327,18 +331,18 @@ public sealed class AudioCache : global::System.IDisposable
                         bytesFreed += size;
                         totalBytes -= size;
                     }
-                    using global::Microsoft.Data.Sqlite.SqliteCommand command = this.connection.CreateCommand();
-                    command.CommandText = global::Localization.StringTable.GetString610();
-                    command.Parameters.AddWithValue(global::Localization.StringTable.GetString603(), id);
+                    using SqliteCommand command = this.connection.CreateCommand();
+                    command.CommandText = StringTable.GetString610();
+                    command.Parameters.AddWithValue(StringTable.GetString603(), id);
                     command.ExecuteNonQuery();
                 }
             }
             // Names are compared ignoring case when deciding which files are still referenced.
-            global::System.Collections.Generic.HashSet<string> referenced = new global::System.Collections.Generic.HashSet<string>(global::System.StringComparer.OrdinalIgnoreCase);
-            using (global::Microsoft.Data.Sqlite.SqliteCommand command = this.connection.CreateCommand())
+            HashSet<string> referenced = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            using (SqliteCommand command = this.connection.CreateCommand())
             {
-                command.CommandText = global::Localization.StringTable.GetString612();
-                using global::Microsoft.Data.Sqlite.SqliteDataReader reader = command.ExecuteReader();
+                command.CommandText = StringTable.GetString612();
+                using SqliteDataReader reader = command.ExecuteReader();
                 while (reader.Read())
                 {
                     referenced.Add(reader.GetString(0));
@@ -347,21 +351,21 @@ public sealed class AudioCache : global::System.IDisposable
             // Unreferenced files last written within two minutes (120,000 ms) of current are kept.
             // When now is passed in, this grace is measured from it, not from the real clock.
             long orphanCutoff = current - 120000;
-            foreach (string file in global::System.IO.Directory.EnumerateFiles(this.BlobDirectory, global::Localization.StringTable.GetString605()))
+            foreach (string file in Directory.EnumerateFiles(this.BlobDirectory, StringTable.GetString605()))
             {
-                string fileName = global::System.IO.Path.GetFileName(file);
+                string fileName = Path.GetFileName(file);
                 if (referenced.Contains(fileName))
                 {
                     continue;
                 }
                 try
                 {
-                    if (new global::System.DateTimeOffset(global::System.IO.File.GetLastWriteTimeUtc(file), global::System.TimeSpan.Zero).ToUnixTimeMilliseconds() > orphanCutoff)
+                    if (new DateTimeOffset(File.GetLastWriteTimeUtc(file), TimeSpan.Zero).ToUnixTimeMilliseconds() > orphanCutoff)
                     {
                         continue;
                     }
                 }
-                catch (global::System.IO.IOException)
+                catch (IOException)
                 {
                     // A file whose write time cannot be read is left for a later trim.
                     continue;
@@ -380,9 +384,9 @@ public sealed class AudioCache : global::System.IDisposable
     {
         lock (this.sync)
         {
-            using global::Microsoft.Data.Sqlite.SqliteCommand command = this.connection.CreateCommand();
-            command.CommandText = global::Localization.StringTable.GetString613();
-            using global::Microsoft.Data.Sqlite.SqliteDataReader reader = command.ExecuteReader();
+            using SqliteCommand command = this.connection.CreateCommand();
+            command.CommandText = StringTable.GetString613();
+            using SqliteDataReader reader = command.ExecuteReader();
             reader.Read();
             int entries = reader.GetInt32(0);
             // A NULL second column counts as zero favorites.
@@ -398,13 +402,13 @@ public sealed class AudioCache : global::System.IDisposable
     private long BlobBytes()
     {
         long total = 0L;
-        foreach (string fileName in global::System.IO.Directory.EnumerateFiles(this.BlobDirectory, global::Localization.StringTable.GetString605()))
+        foreach (string fileName in Directory.EnumerateFiles(this.BlobDirectory, StringTable.GetString605()))
         {
             try
             {
-                total += new global::System.IO.FileInfo(fileName).Length;
+                total += new FileInfo(fileName).Length;
             }
-            catch (global::System.IO.IOException)
+            catch (IOException)
             {
             }
         }
@@ -420,18 +424,18 @@ public sealed class AudioCache : global::System.IDisposable
         {
             return false;
         }
-        string path = global::System.IO.Path.Combine(this.BlobDirectory, blobName);
+        string path = Path.Combine(this.BlobDirectory, blobName);
         try
         {
-            if (!global::System.IO.File.Exists(path))
+            if (!File.Exists(path))
             {
                 return false;
             }
-            size = new global::System.IO.FileInfo(path).Length;
-            global::System.IO.File.Delete(path);
+            size = new FileInfo(path).Length;
+            File.Delete(path);
             return true;
         }
-        catch (global::System.IO.IOException)
+        catch (IOException)
         {
             // Reset so callers never add a size for a file that was not deleted.
             size = 0L;
@@ -451,12 +455,12 @@ public sealed class AudioCache : global::System.IDisposable
     {
         // The replacements run in this order, and each later one also sees the output of the
         // earlier ones.
-        return value.Replace(global::Localization.StringTable.GetString614(), global::Localization.StringTable.GetString615()).Replace(global::Localization.StringTable.GetString598(), global::Localization.StringTable.GetString616()).Replace(global::Localization.StringTable.GetString617(), global::Localization.StringTable.GetString618());
+        return value.Replace(StringTable.GetString614(), StringTable.GetString615()).Replace(StringTable.GetString598(), StringTable.GetString616()).Replace(StringTable.GetString617(), StringTable.GetString618());
     }
 
     private static long Now()
     {
-        return global::System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
     }
 
     public void Dispose()
