@@ -18,24 +18,24 @@ namespace Host {
 		/// list in between, so concurrent adds are never lost.
 		/// </summary>
 		public static void AddLineHandler (Action<string> value) {
-			Action<string> s = lineHandlers, t;
+			Action<string> current = lineHandlers, seen;
 			do {
-				t = s;
-				Action<string> u = (Action<string>)Delegate.Combine (t, value);
-				s = System.Threading.Interlocked.CompareExchange (ref lineHandlers, u, t);
-			} while (s != t);
+				seen = current;
+				Action<string> updated = (Action<string>)Delegate.Combine (seen, value);
+				current = System.Threading.Interlocked.CompareExchange (ref lineHandlers, updated, seen);
+			} while (current != seen);
 		}
 		/// <summary>
 		/// Same retry loop as AddLineHandler; removing a handler that was never added leaves the
 		/// list unchanged.
 		/// </summary>
 		public static void RemoveLineHandler (Action<string> value) {
-			Action<string> s = lineHandlers, t;
+			Action<string> current = lineHandlers, seen;
 			do {
-				t = s;
-				Action<string> u = (Action<string>)Delegate.Remove (t, value);
-				s = System.Threading.Interlocked.CompareExchange (ref lineHandlers, u, t);
-			} while (s != t);
+				seen = current;
+				Action<string> updated = (Action<string>)Delegate.Remove (seen, value);
+				current = System.Threading.Interlocked.CompareExchange (ref lineHandlers, updated, seen);
+			} while (current != seen);
 		}
 		public static string GetLogFilePath () {
 			return logFilePath;

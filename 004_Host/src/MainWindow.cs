@@ -114,7 +114,7 @@ public partial class MainWindow : Window {
 	}
 
 	private void RefreshStatus() {
-		SpeechService service = host.GetServerStatus();
+		SpeechService service = host.GetSpeechService();
 		bool busy = host.IsBusy();
 		statusPanel.Visibility = busy ? Visibility.Visible : Visibility.Collapsed;
 		serverToggleButton.IsEnabled = !busy;
@@ -188,7 +188,7 @@ public partial class MainWindow : Window {
 	}
 
 	private void UpdateMemory() {
-		(int count, long bytes, long _, long _) = host.GetServerStatus().GetStats();
+		(int count, long bytes, long _, long _) = host.GetSpeechService().GetStats();
 		// The byte count is shown in MiB. For example, 3145728 bytes is 3.
 		memoryText.Text = StringTable.GetString336() + count + StringTable.GetString73() + Plural(count, StringTable.GetString337(), StringTable.GetString338(), StringTable.GetString339()) + StringTable.GetString340() + (bytes / 1024d / 1024d).ToString(StringTable.GetString139()) + StringTable.GetString140();
 	}
@@ -225,7 +225,7 @@ public partial class MainWindow : Window {
 	private void LoadVoices() {
 		IReadOnlyList<NamePair> voices;
 		try {
-			voices = host.GetServerStatus().GetVoices();
+			voices = host.GetSpeechService().GetVoices();
 		} catch (Exception ex) {
 			AppendLog(appLogBox, StringTable.GetString343() + ex.Message);
 			return;
@@ -279,7 +279,7 @@ public partial class MainWindow : Window {
 	}
 
 	private void OnReloadClick(object sender, RoutedEventArgs e) {
-		host.GetServerStatus().LogStats();
+		host.GetSpeechService().LogStats();
 		UpdateMemory();
 	}
 

@@ -17,7 +17,7 @@ namespace Host
             try
             {
                 sttConfig = ConfigStore.LoadConfig();
-                voices = host.GetServerStatus().Register().ToArray();
+                voices = host.GetSpeechService().GetInstalledVoices().ToArray();
                 StartServerCheck.IsChecked = config.StartServerOnLaunch;
                 AutoStartCheck.IsChecked = AutoStart.IsEnabled();
                 ThemeCombo.ItemsSource = ThemeManager.Themes;

@@ -58,7 +58,7 @@ namespace Host
             SetupNumericBox(TtsStreamsBox, 0, MaxStreamCount);
             SetupNumericBox(SttPortBox, 1024, 65535);
             SetupNumericBox(SttMaxStreamsBox, 0, MaxStreamCount);
-            SetupNumericBox(SttModelInstancesBox, 1, 32);
+            SetupNumericBox(SttModelInstancesBox, 1, QualeVo.Core.SttModelPool.MaxInstances);
             AssignStepButtonIds(this);
 
             StartServerCheck.Checked += OnStartServerToggled;
@@ -74,7 +74,7 @@ namespace Host
             Closing += OnClosing;
         }
 
-        private readonly System.Collections.Generic.Dictionary<TextBox, System.ValueTuple<int, int>> numericRanges = new();
+        private readonly System.Collections.Generic.Dictionary<TextBox, (int Min, int Max)> numericRanges = new();
 
         public bool AllowClose
         {
@@ -177,7 +177,7 @@ namespace Host
         private void StepValue(TextBox box, int delta)
         {
             if (!numericRanges.TryGetValue(box, out var range)) return;
-            var value = Math.Clamp(ReadValue(box, range.Item1, range.Item2, range.Item1) + delta, range.Item1, range.Item2);
+            var value = Math.Clamp(ReadValue(box, range.Min, range.Max, range.Min) + delta, range.Min, range.Max);
             box.Text = value.ToString();
             box.CaretIndex = box.Text.Length;
             UpdateDirtyState();
@@ -315,10 +315,10 @@ namespace Host
         private async void OnSaveClick(object sender, System.Windows.RoutedEventArgs e)
         {
             var restarted = false;
-            var uv = config.Port;
-            var tm = config.TtsStreams;
-            var sr = config.SampleRate;
-            var lang = config.Language;
+            var oldPort = config.Port;
+            var oldTtsStreams = config.TtsStreams;
+            var oldSampleRate = config.SampleRate;
+            var oldLanguage = config.Language;
             ApplyServerFields();
             config.Save();
             var ok = SaveSttFields();
@@ -328,9 +328,9 @@ namespace Host
             // Compared against the port the host is actually listening on, not the old config
             // value, so a port saved earlier but never applied still counts as pending.
             if (host.GetListenPort() != config.Port) pending.Add(Localization.StringTable.GetString669() + config.Port);
-            if (tm != config.TtsStreams) pending.Add(Localization.StringTable.GetString670() + config.TtsStreams);
-            if (sr != config.SampleRate) pending.Add(Localization.StringTable.GetString671() + config.SampleRate);
-            if (lang != config.Language) pending.Add(Localization.StringTable.GetString672() + config.Language);
+            if (oldTtsStreams != config.TtsStreams) pending.Add(Localization.StringTable.GetString670() + config.TtsStreams);
+            if (oldSampleRate != config.SampleRate) pending.Add(Localization.StringTable.GetString671() + config.SampleRate);
+            if (oldLanguage != config.Language) pending.Add(Localization.StringTable.GetString672() + config.Language);
             // The window hides before the awaited restarts, so the user is not left waiting on a
             // window that no longer accepts useful input; errors are reported through an ownerless
             // message box because this window is hidden.
@@ -343,7 +343,7 @@ namespace Host
                     restarted = true;
                     await host.RestartAllAsync();
                 }
-                else if (uv != config.Port) Logger.LogInfo(Localization.StringTable.GetString674() + config.Port + Localization.StringTable.GetString675());
+                else if (oldPort != config.Port) Logger.LogInfo(Localization.StringTable.GetString674() + config.Port + Localization.StringTable.GetString675());
                 // A full restart already restarts recognition, so the separate recognition restart
                 // runs only when the STT fields changed, the recognition host is running and no
                 // full restart happened.
@@ -375,7 +375,7 @@ namespace Host
             ApplyButton.IsEnabled = false;
             StatusBox.Text = Localization.StringTable.GetString10();
             StatusBox.Foreground = GetBrush(Localization.StringTable.GetString323());
-            var instances = ReadValue(SttModelInstancesBox, 1, 32, 1);
+            var instances = ReadValue(SttModelInstancesBox, 1, QualeVo.Core.SttModelPool.MaxInstances, 1);
             var sttStreams = ReadValue(SttMaxStreamsBox, 0, MaxStreamCount, 0);
             var ttsStreams = ReadValue(TtsStreamsBox, 0, MaxStreamCount, 0);
             Logger.LogInfo(Localization.StringTable.GetString652() + ttsStreams + Localization.StringTable.GetString653() + sttStreams + Localization.StringTable.GetString508() + instances);
@@ -484,7 +484,7 @@ namespace Host
             if (stt is null) return false;
             var port = ReadValue(SttPortBox, 1024, 65535, stt.Port);
             var maxStreams = ReadValue(SttMaxStreamsBox, 0, MaxStreamCount, stt.MaxStreams);
-            var instances = ReadValue(SttModelInstancesBox, 1, 32, stt.ModelInstances);
+            var instances = ReadValue(SttModelInstancesBox, 1, QualeVo.Core.SttModelPool.MaxInstances, stt.ModelInstances);
             SttPortBox.Text = port.ToString();
             SttMaxStreamsBox.Text = maxStreams.ToString();
             SttModelInstancesBox.Text = instances.ToString();
@@ -520,7 +520,7 @@ namespace Host
                        || VoiceCombo.SelectedItem is NamePair voice && voice.GetFirstText() != config.Voice
                        || sttConfig is { } stt && (ReadValue(SttPortBox, 1024, 65535, stt.Port) != stt.Port
                                         || ReadValue(SttMaxStreamsBox, 0, MaxStreamCount, stt.MaxStreams) != stt.MaxStreams
-                                        || ReadValue(SttModelInstancesBox, 1, 32, stt.ModelInstances) != stt.ModelInstances);
+                                        || ReadValue(SttModelInstancesBox, 1, QualeVo.Core.SttModelPool.MaxInstances, stt.ModelInstances) != stt.ModelInstances);
             Title = unsaved ? Localization.StringTable.GetString378() : Localization.StringTable.GetString351();
             SaveButton.FontWeight = unsaved ? FontWeights.Bold : FontWeights.SemiBold;
             StateText.Text = unsaved ? Localization.StringTable.GetString380() : Localization.StringTable.GetString379();

@@ -73,48 +73,46 @@ namespace Host
 			}
 		}
 
-		private static void ListenOn(KestrelServerOptions s, int t, string u)
+		private static void ListenOn(KestrelServerOptions options, int port, string bindAddress)
 		{
-			string text = (u ?? StringTable.GetString10()).Trim();
+			string text = (bindAddress ?? StringTable.GetString10()).Trim();
 			if (IsLocalBinding(text))
 			{
-				s.Listen(IPAddress.Loopback, t);
+				options.Listen(IPAddress.Loopback, port);
 				// When the address is neither local, the any-address keyword nor a parseable IP,
 				// the server falls back to loopback only, so a bad setting never exposes the port.
 				return;
 			}
 			if (text.Equals(StringTable.GetString85(), StringComparison.OrdinalIgnoreCase))
 			{
-				s.ListenAnyIP(t);
+				options.ListenAnyIP(port);
 				return;
 			}
 			if (IPAddress.TryParse(text, out var address))
 			{
-				s.Listen(address, t);
+				options.Listen(address, port);
 				// A specific non-loopback address is bound alongside loopback, so local clients
 				// keep working when the server is exposed on another interface.
 				if (!IPAddress.IsLoopback(address))
 				{
-					s.Listen(IPAddress.Loopback, t);
+					options.Listen(IPAddress.Loopback, port);
 				}
 				return;
 			}
-			Logger.LogWarning(StringTable.GetString86() + u + StringTable.GetString87());
-			s.Listen(IPAddress.Loopback, t);
+			Logger.LogWarning(StringTable.GetString86() + bindAddress + StringTable.GetString87());
+			options.Listen(IPAddress.Loopback, port);
 		}
 
-		private static bool IsLocalBinding(string s)
+		private static bool IsLocalBinding(string address)
 		{
 			// Null, empty or whitespace addresses count as local, so an unset bind address means
 			// loopback only.
-			if (!string.IsNullOrWhiteSpace(s))
+			if (!string.IsNullOrWhiteSpace(address))
 			{
-				string text = s.Trim();
+				string text = address.Trim();
 				if (!text.Equals(StringTable.GetString88(), StringComparison.OrdinalIgnoreCase))
 				{
-					string text2 = text;
-					bool flag = text2 == StringTable.GetString16() || text2 == StringTable.GetString89();
-					return flag;
+					return text == StringTable.GetString16() || text == StringTable.GetString89();
 				}
 				return true;
 			}
@@ -154,7 +152,7 @@ namespace Host
 
 		private static IResult HealthCheck()
 		{
-			return Results.Json(new HealthResponse(StringTable.GetString587(), StringTable.GetString5(), StringTable.GetString19()), (JsonSerializerOptions?)null, (string?)null, null);
+			return Results.Json(new HealthResponse(StringTable.GetString587(), StringTable.GetString5(), StringTable.GetString19()));
 		}
 
 		private static IResult NotFound()
@@ -162,13 +160,13 @@ namespace Host
 			return Results.Text(StringTable.GetString588(), StringTable.GetString589(), null, 404);
 		}
 
-		private static void FillRandomChars(Span<char> s, int t)
+		private static void FillRandomChars(Span<char> chars, int state)
 		{
 			// The second parameter is the state argument string.Create requires; it is unused
 			// here.
-			for (int i = 0; i < s.Length; i++)
+			for (int i = 0; i < chars.Length; i++)
 			{
-				s[i] = StringTable.GetString590()[Random.Shared.Next(StringTable.GetString590().Length)];
+				chars[i] = StringTable.GetString590()[Random.Shared.Next(StringTable.GetString590().Length)];
 			}
 		}
 
@@ -229,17 +227,17 @@ namespace Host
 			}
 		}
 
-		private async Task<IResult> SynthesizeToFileAsync(SpeechRequest s)
+		private async Task<IResult> SynthesizeToFileAsync(SpeechRequest request)
 		{
 			// Null text redirects permanently to the speech route instead of returning an error.
-			if (s.GetText() == null)
+			if (request.GetText() == null)
 			{
 				return Results.Redirect(StringTable.GetString316(), true, false);
 			}
 			try
 			{
-				SynthesisResult result = await speechService.SynthesizeAsync(s);
-				return Results.File(MessageFormatter.EncodeAudio(result.GetSamples(), result.GetSampleRate(), s.IsWav()), MessageFormatter.FormatMessage(result.GetSampleRate(), s.IsWav()));
+				SynthesisResult result = await speechService.SynthesizeAsync(request);
+				return Results.File(MessageFormatter.EncodeAudio(result.GetSamples(), result.GetSampleRate(), request.IsWav()), MessageFormatter.FormatContentType(result.GetSampleRate(), request.IsWav()));
 			}
 			catch (InvalidRequestException)
 			{

@@ -12,7 +12,7 @@ namespace Host
         /// <summary>
         /// Builds the response content type. Only the non-WAV form carries the sample rate.
         /// </summary>
-        public static string FormatMessage(int sampleRate, bool isWav)
+        public static string FormatContentType(int sampleRate, bool isWav)
         {
             if (!isWav)
             {
@@ -23,7 +23,7 @@ namespace Host
         }
 
         /// <summary>
-        /// The body FormatMessage names: a WAV file, or the raw 16-bit PCM.
+        /// The body FormatContentType names: a WAV file, or the raw 16-bit PCM.
         /// </summary>
         public static byte[] EncodeAudio(byte[] pcm16, int sampleRate, bool isWav)
         {
@@ -112,7 +112,7 @@ namespace Host
             /// </summary>
             internal async Task StartResponse()
             {
-                Response.ContentType = MessageFormatter.FormatMessage(Owner.request.GetSampleRate(), Owner.request.IsWav());
+                Response.ContentType = MessageFormatter.FormatContentType(Owner.request.GetSampleRate(), Owner.request.IsWav());
                 await Response.StartAsync(RequestAborted);
             }
 
@@ -133,7 +133,7 @@ namespace Host
             internal async Task WriteEncodedBody(byte[] bytes)
             {
                 byte[] encoded = MessageFormatter.EncodeAudio(bytes, Owner.request.GetSampleRate(), Owner.request.IsWav());
-                Response.ContentType = MessageFormatter.FormatMessage(Owner.request.GetSampleRate(), Owner.request.IsWav());
+                Response.ContentType = MessageFormatter.FormatContentType(Owner.request.GetSampleRate(), Owner.request.IsWav());
                 Response.ContentLength = encoded.Length;
                 await Response.Body.WriteAsync(encoded, RequestAborted);
             }

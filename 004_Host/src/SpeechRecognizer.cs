@@ -30,7 +30,7 @@ namespace Host
         }
 
 
-        public static async Task<string> RecognizeAsync(string endpoint, int sampleRate, Action<string> partialCallback, System.Threading.CancellationToken cancellationToken = default)
+        public static async Task<string> RecognizeAsync(string endpoint, int seconds, Action<string> partialCallback, System.Threading.CancellationToken cancellationToken = default)
         {
             using var channel = CreateChannel(endpoint);
             var client = new SttService.SttServiceClient(channel);
@@ -75,7 +75,7 @@ namespace Host
             // asynchronously, so waiting writers don't resume on the completing thread.
             TaskCompletionSource configSent = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
 
-            await WaveIn.CaptureWithFallbackAsync(sampleRate, sampleRateToSend =>
+            await WaveIn.CaptureWithFallbackAsync(seconds, sampleRateToSend =>
             {
                 // Not awaited; order is kept by the configSent gate rather than by this callback.
                 Task.Run(async () =>

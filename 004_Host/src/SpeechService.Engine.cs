@@ -46,7 +46,7 @@ internal sealed partial class SpeechService
         => ResolveDirectory(FindAssetRoot(), StringTable.GetString136(), StringTable.GetString136());
 
     /// <summary>Установленные голоса: имена дикторов модели; нет модели - пусто.</summary>
-    internal IReadOnlyList<string> Register()
+    internal IReadOnlyList<string> GetInstalledVoices()
     {
         try
         {
@@ -151,7 +151,7 @@ internal sealed partial class SpeechService
         {
             modelLock.Release();
         }
-        Interlocked.Increment(ref _synthesisPlugins);
+        Interlocked.Increment(ref _synthesisCount);
         if (job.Trim)
         {
             samples = samples[..(int)(samples.Length * SilenceDetector.ActiveRatio(samples, ModelSampleRate))];
@@ -165,7 +165,7 @@ internal sealed partial class SpeechService
     /// <summary>Нормализация (числа, сокращения, латиница), ё, раскладка.</summary>
     private string PrepareText(string text)
     {
-        Interlocked.Increment(ref _preprocessorPlugins);
+        Interlocked.Increment(ref _preprocessCount);
         text = _normalizer!.NormalizeText(text);
         if (_yoDictionary != null)
         {
@@ -189,7 +189,7 @@ internal sealed partial class SpeechService
         }
         // The first sentence is synthesized before the headers go out, so its errors still get a
         // status code.
-        var first = RunVocalize(job with { Source = sentences[0] });
+        var first = RunVocalize(job with { Text = sentences[0] });
         await begin();
         if (job.IsWav())
         {
@@ -198,7 +198,7 @@ internal sealed partial class SpeechService
         await data(first.GetSamples());
         foreach (var sentence in sentences.Skip(1))
         {
-            await data(RunVocalize(job with { Source = sentence }).GetSamples());
+            await data(RunVocalize(job with { Text = sentence }).GetSamples());
         }
     }
 

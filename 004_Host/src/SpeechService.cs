@@ -96,8 +96,8 @@ internal sealed partial class SpeechService
     private int _speechMaxQueueLength;
     private int _activeSpeechJobs;
     private int _queuedSpeechJobs;
-    private long _synthesisPlugins;
-    private long _preprocessorPlugins;
+    private long _synthesisCount;
+    private long _preprocessCount;
     private string[]? _currentTokenPreviewTokens;
     private IReadOnlyList<NamePair>? _availableVoices;
     private string _availableVoicesLanguage = "";
@@ -111,13 +111,13 @@ internal sealed partial class SpeechService
         // the last build.
         if (_availableVoices == null || _availableVoicesLanguage != language)
         {
-            var cloned = Register().Where(voice => !Localizer.IsKnownVariant(voice)).ToArray();
-            var languageVoices = cloned.Where(voice => Localizer.GetLanguagePrefix(voice) == language).ToArray();
+            var installed = GetInstalledVoices().Where(voice => !Localizer.IsKnownVariant(voice)).ToArray();
+            var languageVoices = installed.Where(voice => Localizer.GetLanguagePrefix(voice) == language).ToArray();
             // If no voice matches the language, every non-variant voice is offered instead, so the
             // list is empty only when none are installed.
             if (languageVoices.Length == 0)
             {
-                languageVoices = cloned;
+                languageVoices = installed;
             }
             // Sorted by display label, so list numbers used by ResolveVoice follow this order.
             _availableVoices = languageVoices.Select(voice => new NamePair(voice, Localizer.FormatLabel(voice)))
@@ -134,7 +134,7 @@ internal sealed partial class SpeechService
     public string AssetRoot() => FindAssetRoot();
 
     public (int, long, long, long) GetStats()
-        => (_cache.GetCount(), _cache.GetTotalBytes(), Interlocked.Read(ref _synthesisPlugins), Interlocked.Read(ref _preprocessorPlugins));
+        => (_cache.GetCount(), _cache.GetTotalBytes(), Interlocked.Read(ref _synthesisCount), Interlocked.Read(ref _preprocessCount));
 
     public void LogStats()
     {
@@ -178,7 +178,7 @@ internal sealed partial class SpeechService
             _modelConfig = null;
             _modelLock?.Dispose();
             _modelLock = null;
-            ((IDisposable)_engine)?.Dispose();
+            _engine?.Dispose();
             _engine = null;
             Logger.LogInfo(StringTable.GetString144());
         }
@@ -327,7 +327,7 @@ internal sealed partial class SpeechService
 
         // Last resort accepts any installed non-variant id, even one filtered out by the language
         // preference.
-        return Register().FirstOrDefault(id => !Localizer.IsKnownVariant(id) && id.Equals(query, StringComparison.OrdinalIgnoreCase)) ?? fallback;
+        return GetInstalledVoices().FirstOrDefault(id => !Localizer.IsKnownVariant(id) && id.Equals(query, StringComparison.OrdinalIgnoreCase)) ?? fallback;
     }
 
     public void Prepare()

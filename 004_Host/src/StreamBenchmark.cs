@@ -32,7 +32,7 @@ internal static class StreamBenchmark
     public static async Task<BenchmarkResult> RunAsync(int port, Func<Task<int?>> applyAutoTtsStreams,
         Func<int, Task<string?>> applySttInstances, Action<string> setStatus, CancellationToken ct)
     {
-        var limit = Math.Min(Environment.ProcessorCount, SttModelLimit);
+        var limit = Math.Min(Environment.ProcessorCount, QualeVo.Core.SttModelPool.MaxInstances);
         var details = new List<string>();
 
         setStatus("Синтез: снимаю ограничение потоков и перезапускаю сервер…");
@@ -44,13 +44,11 @@ internal static class StreamBenchmark
         var stt = sttUrl is null ? 0 : await MeasureSttAsync(sttUrl, limit, details, setStatus, ct);
         if (sttUrl is null) details.Add("распознавание не запустилось - потоки не замерены");
 
-        var instances = Math.Clamp(stt, 1, SttModelLimit);
+        var instances = Math.Clamp(stt, 1, QualeVo.Core.SttModelPool.MaxInstances);
         var summary = $"Синтез: {(tts == 0 ? "без ограничения" : tts + " пот.")}, распознавание: {stt} пот., копий модели {instances}";
         setStatus(summary);
         return new BenchmarkResult(tts, stt, instances, summary, string.Join("; ", details));
     }
-
-    private const int SttModelLimit = 32;
 
     private static IEnumerable<int> Levels(int limit)
     {

@@ -65,37 +65,35 @@ internal sealed class TrayHost : IDisposable
         WarningIcon = CreateDotIcon(Color.FromArgb(230, 160, 30));
     }
 
-    [global::System.Runtime.CompilerServices.SpecialName]
-    public void AddStoppedHandler(Action s)
+    public void AddStoppedHandler(Action handler)
     {
         // Lock-free add: combine onto the delegate list as read, and publish only if the field
         // still holds that list. Otherwise retry with the newer list so a concurrent add or remove
         // is not lost.
-        Action action = stopped;
-        Action action2;
+        Action current = stopped;
+        Action seen;
         do
         {
-            action2 = action;
-            Action value = (Action)Delegate.Combine(action2, s);
-            action = Interlocked.CompareExchange(ref stopped, value, action2);
+            seen = current;
+            Action updated = (Action)Delegate.Combine(seen, handler);
+            current = Interlocked.CompareExchange(ref stopped, updated, seen);
         }
-        while (action != action2);
+        while (current != seen);
     }
 
-    [global::System.Runtime.CompilerServices.SpecialName]
-    public void RemoveStoppedHandler(Action s)
+    public void RemoveStoppedHandler(Action handler)
     {
         // Same compare-and-swap loop as the add. Removing a handler that was never added leaves
         // the list unchanged.
-        Action action = stopped;
-        Action action2;
+        Action current = stopped;
+        Action seen;
         do
         {
-            action2 = action;
-            Action value = (Action)Delegate.Remove(action2, s);
-            action = Interlocked.CompareExchange(ref stopped, value, action2);
+            seen = current;
+            Action updated = (Action)Delegate.Remove(seen, handler);
+            current = Interlocked.CompareExchange(ref stopped, updated, seen);
         }
-        while (action != action2);
+        while (current != seen);
     }
 
     public TrayHost()
@@ -103,7 +101,7 @@ internal sealed class TrayHost : IDisposable
         // Logging is set up first so that everything later in the constructor, including the
         // licence notice, can write to the log.
         Log.Init(Path.Combine(AppConfig.ConfigDir, StringTable.GetString60()), StringTable.GetString197());
-        Artifacts.Materialize = ZalriNor.App.b.A;
+        Artifacts.Materialize = AssetMaterializer.Materialize;
         speechHost = new SpeechHost(config);
         contextMenu = new ContextMenuStrip();
         toggleServerItem = new ToolStripMenuItem(StringTable.GetString198(), null, OnToggleServerClick);
@@ -144,13 +142,11 @@ internal sealed class TrayHost : IDisposable
         }
     }
 
-    [global::System.Runtime.CompilerServices.SpecialName]
     public bool IsServerRunning()
     {
         return speechHost.IsRunning();
     }
 
-    [global::System.Runtime.CompilerServices.SpecialName]
     public AppConfig GetConfig()
     {
         return config;
@@ -158,43 +154,36 @@ internal sealed class TrayHost : IDisposable
 
     public SttHost CurrentStt => sttHost;
 
-    [global::System.Runtime.CompilerServices.SpecialName]
     public bool IsSttRunning()
     {
         return sttHost?.IsRunning ?? false;
     }
 
-    [global::System.Runtime.CompilerServices.SpecialName]
     public bool IsSttEnabled()
     {
         return sttEnabled;
     }
 
-    [global::System.Runtime.CompilerServices.SpecialName]
-    private void SetSttEnabled(bool s)
+    private void SetSttEnabled(bool enabled)
     {
-        sttEnabled = s;
+        sttEnabled = enabled;
     }
 
-    [global::System.Runtime.CompilerServices.SpecialName]
-    public SpeechService GetServerStatus()
+    public SpeechService GetSpeechService()
     {
         return speechHost.GetSpeechService();
     }
 
-    [global::System.Runtime.CompilerServices.SpecialName]
     public int? GetListenPort()
     {
         return listenPort;
     }
 
-    [global::System.Runtime.CompilerServices.SpecialName]
-    private void SetListenPort(int? s)
+    private void SetListenPort(int? port)
     {
-        listenPort = s;
+        listenPort = port;
     }
 
-    [global::System.Runtime.CompilerServices.SpecialName]
     public bool IsBusy()
     {
         // The count is changed with Interlocked from several callers, so it is read with
@@ -202,32 +191,30 @@ internal sealed class TrayHost : IDisposable
         return Volatile.Read(in busyCount) > 0;
     }
 
-    [global::System.Runtime.CompilerServices.SpecialName]
-    public void AddBusyChangedHandler(Action s)
+    public void AddBusyChangedHandler(Action handler)
     {
-        Action action = busyChanged;
-        Action action2;
+        Action current = busyChanged;
+        Action seen;
         do
         {
-            action2 = action;
-            Action value = (Action)Delegate.Combine(action2, s);
-            action = Interlocked.CompareExchange(ref busyChanged, value, action2);
+            seen = current;
+            Action updated = (Action)Delegate.Combine(seen, handler);
+            current = Interlocked.CompareExchange(ref busyChanged, updated, seen);
         }
-        while (action != action2);
+        while (current != seen);
     }
 
-    [global::System.Runtime.CompilerServices.SpecialName]
-    public void RemoveBusyChangedHandler(Action s)
+    public void RemoveBusyChangedHandler(Action handler)
     {
-        Action action = busyChanged;
-        Action action2;
+        Action current = busyChanged;
+        Action seen;
         do
         {
-            action2 = action;
-            Action value = (Action)Delegate.Remove(action2, s);
-            action = Interlocked.CompareExchange(ref busyChanged, value, action2);
+            seen = current;
+            Action updated = (Action)Delegate.Remove(seen, handler);
+            current = Interlocked.CompareExchange(ref busyChanged, updated, seen);
         }
-        while (action != action2);
+        while (current != seen);
     }
 
     private void BeginBusy()
@@ -303,7 +290,7 @@ internal sealed class TrayHost : IDisposable
         try
         {
             await speechHost.StopServerAsync();
-            SetListenPort(default(int?));
+            SetListenPort(null);
             UpdateServerState(false);
         }
         finally
@@ -445,11 +432,11 @@ internal sealed class TrayHost : IDisposable
         }
     }
 
-    private void UpdateServerState(bool s)
+    private void UpdateServerState(bool running)
     {
         // Menu text follows the server state. Windows are told whether closing is now allowed.
-        toggleServerItem.Text = (s ? StringTable.GetString204() : StringTable.GetString198());
-        mainWindow?.OnAllowCloseChanged(s);
+        toggleServerItem.Text = (running ? StringTable.GetString204() : StringTable.GetString198());
+        mainWindow?.OnAllowCloseChanged(running);
         UpdateTrayStatus();
     }
 
@@ -506,57 +493,57 @@ internal sealed class TrayHost : IDisposable
             notifyIcon.Text = StringTable.GetString210();
             return;
         }
-        string s;
+        string text;
         // When nothing runs, the idle icon wins even if LastError is set from an earlier failed
         // start.
         if (!IsServerRunning() && !IsSttRunning())
         {
             notifyIcon.Icon = IdleIcon;
-            s = StringTable.GetString203();
+            text = StringTable.GetString203();
         }
         else if (LastError != null)
         {
             notifyIcon.Icon = WarningIcon;
-            s = StringTable.GetString211() + ShortenError(LastError);
+            text = StringTable.GetString211() + ShortenError(LastError);
         }
         else
         {
             notifyIcon.Icon = ActiveIcon;
-            bool flag = IsServerRunning();
+            bool serverRunning = IsServerRunning();
             // Tooltip by state: both running, server only, or speech-to-text only. The idle text
             // is only reachable here if both stop between checks.
-            s = ((!IsSttRunning()) ? (flag ? StringTable.GetString213() : StringTable.GetString203()) : (flag ? StringTable.GetString212() : StringTable.GetString214()));
+            text = ((!IsSttRunning()) ? (serverRunning ? StringTable.GetString213() : StringTable.GetString203()) : (serverRunning ? StringTable.GetString212() : StringTable.GetString214()));
         }
         // The expiring-soon warning replaces the green or error icon but keeps the status text,
         // with a suffix appended.
         if (TrialLicense.IsExpiringSoon())
         {
             notifyIcon.Icon = WarningIcon;
-            s = TruncateTooltip(s + StringTable.GetString215());
+            text = TruncateTooltip(text + StringTable.GetString215());
         }
-        notifyIcon.Text = TruncateTooltip(s);
+        notifyIcon.Text = TruncateTooltip(text);
     }
 
-    private static string ShortenError(string s)
+    private static string ShortenError(string error)
     {
         // Errors longer than 34 characters are cut so the tooltip has room for its prefix. A
         // 50-character message keeps its first 34 plus the suffix.
-        if (s.Length > 34)
+        if (error.Length > 34)
         {
-            return s.Substring(0, 34) + StringTable.GetString190();
+            return error.Substring(0, 34) + StringTable.GetString190();
         }
-        return s;
+        return error;
     }
 
-    private static string TruncateTooltip(string s)
+    private static string TruncateTooltip(string text)
     {
         // A 70-character text becomes the first 62 characters plus the suffix. Text of 63
         // characters or fewer is returned unchanged.
-        if (s.Length > 63)
+        if (text.Length > 63)
         {
-            return s.Substring(0, 62) + StringTable.GetString190();
+            return text.Substring(0, 62) + StringTable.GetString190();
         }
-        return s;
+        return text;
     }
 
     public void ShowMainWindow()
@@ -583,7 +570,7 @@ internal sealed class TrayHost : IDisposable
         }
     }
 
-    public void ShowSettingsWindow(string s = null)
+    public void ShowSettingsWindow(string page = null)
     {
         try
         {
@@ -603,9 +590,9 @@ internal sealed class TrayHost : IDisposable
             settingsWindow.Activate();
             // The requested page is selected after the window is shown and activated. Null leaves
             // the current page.
-            if (s != null)
+            if (page != null)
             {
-                settingsWindow.ShowPage(s);
+                settingsWindow.ShowPage(page);
             }
         }
         catch (Exception ex)
@@ -649,12 +636,12 @@ internal sealed class TrayHost : IDisposable
         }
     }
 
-    private static Icon CreateDotIcon(Color s)
+    private static Icon CreateDotIcon(Color color)
     {
         using Bitmap bitmap = new Bitmap(16, 16);
         using Graphics graphics = Graphics.FromImage(bitmap);
-        graphics.SmoothingMode = global::System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-        using SolidBrush solidBrush = new SolidBrush(s);
+        graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+        using SolidBrush solidBrush = new SolidBrush(color);
         // A 12-pixel circle inset 2 pixels on each side of a 16×16 bitmap gives a centred dot with
         // anti-aliased edges.
         graphics.FillEllipse(solidBrush, 2f, 2f, 12f, 12f);
@@ -665,47 +652,47 @@ internal sealed class TrayHost : IDisposable
     /// async void is used because WinForms click handlers must return void. Exceptions from the
     /// toggle are not returned to any caller.
     /// </summary>
-    private async void OnToggleServerClick(object s, EventArgs t)
+    private async void OnToggleServerClick(object sender, EventArgs e)
     {
         await ToggleServerAsync();
     }
 
-    private void OnShowWindowClick(object s, EventArgs t)
+    private void OnShowWindowClick(object sender, EventArgs e)
     {
         ShowMainWindow();
     }
 
-    private void OnSettingsClick(object s, EventArgs t)
+    private void OnSettingsClick(object sender, EventArgs e)
     {
         ShowSettingsWindow(null);
     }
 
-    private void OnSttSettingsClick(object s, EventArgs t)
+    private void OnSttSettingsClick(object sender, EventArgs e)
     {
         OpenSettingsTab();
     }
 
-    private void OnExitClick(object s, EventArgs t)
+    private void OnExitClick(object sender, EventArgs e)
     {
         _ = ExitAsync();
     }
 
-    private void OnTrayDoubleClick(object s, EventArgs t)
+    private void OnTrayDoubleClick(object sender, EventArgs e)
     {
         ShowMainWindow();
     }
 
-    private void OnStatusTimerTick(object s, EventArgs t)
+    private void OnStatusTimerTick(object sender, EventArgs e)
     {
         CheckLicense();
     }
 
-    private void OnMainWindowClosed(object s, EventArgs t)
+    private void OnMainWindowClosed(object sender, EventArgs e)
     {
         mainWindow = null;
     }
 
-    private void OnSettingsWindowClosed(object s, EventArgs t)
+    private void OnSettingsWindowClosed(object sender, EventArgs e)
     {
         settingsWindow = null;
     }

@@ -4,8 +4,8 @@ namespace ZalriNor.App
     /// Stand-in for the product's protected-asset materializer (assigned to Artifacts.Materialize).
     /// The original decrypts assets; this build passes every path through unchanged and decodes nothing.
     /// </summary>
-    internal static class b
+    internal static class AssetMaterializer
     {
-        public static string A(string path) => path;
+        public static string Materialize(string path) => path;
     }
 }
